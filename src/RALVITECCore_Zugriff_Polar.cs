@@ -9,10 +9,7 @@ using Trimble.Ssi.Interfaces.TotalStation.Observations;
 using Trimble.Ssi.Interfaces.TotalStation.Search;
 using Trimble.Ssi.Interfaces.TotalStation.Targets;
 using Trimble.Ssi.Interfaces.Vision.Image;
-using Trimble.Ssi.Interfaces.Vision.Image.ItemProperties;
-using Trimble.Sil.ImageFormat;
 using Trimble.Sil.Interfaces;
-using Trimble.Ssi.Interfaces.TotalStation.Diagnostics;
 
 namespace RALVITEC
 {

@@ -217,7 +217,7 @@ namespace RALVITEC
 
         private bool oGNSSMessung = false;
 
-        private BTSIGNSSMittelungsart GNSSMittelungsart = BTSIGNSSMittelungsart.Minimum;
+        private BTSIGNSSMittelungsart GNSSMittelungsart = BTSIGNSSMittelungsart.maUnbekannt;
 
         private double dGNSSMessungStreckeHorizontalMax = 0.0;
 

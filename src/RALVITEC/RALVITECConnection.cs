@@ -20,43 +20,43 @@ namespace RALVITEC
         {
             switch (Command)
             {
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_CREATE:
+                case MSG_RALVITEC_GNSS_SENSOR_INTERFACES_CREATE:
                     GNSSSensorInterfacesCreate(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_FREE:
+                case MSG_RALVITEC_GNSS_SENSOR_INTERFACES_FREE:
                     GNSSSensorInterfacesFree(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_SENSOR:
+                case MSG_RALVITEC_GNSS_SENSOR_INFO:
                     GNSSSensorInfo(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_ANTENNE:
+                case MSG_RALVITEC_GNSS_ANTENNE_INFO:
                     GNSSAntenneInfo(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_PARAMETER:
+                case MSG_RALVITEC_GNSS_PARAMETER:
                     GNSSParameter(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_DATEN_SENDEN:
+                case MSG_RALVITEC_GNSS_DATEN_SENDEN:
                     GNSSDatenSenden(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_INIT:
+                case MSG_RALVITEC_GNSS_INITIALISIERUNG:
                     GNSSInitialisierung(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_LIBELLE_OK:
+                case MSG_RALVITEC_GNSS_LIBELLE_OK:
                     GNSSLibelleOK(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_LIBELLE_KALIBRIEREN:
+                case MSG_RALVITEC_GNSS_LIBELLE_KALIBRIEREN:
                     GNSSLibelleKalibrieren(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_SCHRAEGMESSUNG_OK:
+                case MSG_RALVITEC_GNSS_SCHRAEGMESSUNG_OK:
                     GNSSSchraegmessungOK(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_SCHRAEGMESSUNG_KALIBRIEREN:
+                case MSG_RALVITEC_GNSS_SCHRAEGMESSUNG_KALIBRIEREN:
                     GNSSSchraegmessungKalibrieren(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_MESSUNG:
+                case MSG_RALVITEC_GNSS_MESSUNG:
                     GNSSMessung(obArgs, obResult);
                     break;
-                case RALVITECProtocol.MSG_RALVITEC_CMD_GNSS_RTK:
+                case MSG_RALVITEC_GNSS_RTK_VERBINDUNG:
                     GNSSRTKVerbindung(obArgs, obResult);
                     break;
 			}

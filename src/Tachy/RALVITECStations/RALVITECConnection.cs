@@ -2,38 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Contract = Trimble.Contracts.Contract;
 
-using Trimble.Ssi.Core.ColumnMap;
-using Trimble.Ssi.Core.Exceptions;
 using Trimble.Ssi.DriverManagement;
 
 using Trimble.Ssi.Interfaces.Gnss;
-using Trimble.Ssi.Interfaces.Gnss.GnssMessageBlocks.Singalog;
-using Trimble.Sil.SpatialImageProvider.Rgb;
-using Trimble.Ssi.Interfaces.Scanner.PointCloud.Camera;
 using Trimble.Ssi.Interfaces.TotalStation;
 using Trimble.Ssi.Interfaces.TotalStation.Targets;
-using Trimble.Ssi.Interfaces.Scanner.MessageBlocks;
 using Trimble.Ssi.Interfaces.Scanner;
 using Trimble.Ssi.Interfaces.Scanner.Points;
-using Trimble.Ssi.Interfaces.Scanner.Capabilities;
-using Trimble.Ssi.Interfaces.Utilities.Angle;
-using Trimble.Ssi.Interfaces.Utilities.Temperature;
-using Trimble.Ssi.Interfaces.Utilities.Atmosphere;
-using Trimble.Ssi.Interfaces.Utilities.Point;
-using Trimble.Sil.Interfaces.File;
 using Trimble.Sil.Interfaces;
-using Trimble.Ssi.Interfaces.PropagatedErrors;
-using Trimble.Ssi.Interfaces.Ecws;
-using Trimble.Sil.Interfaces.Message.MessageControl;
-using Trimble.Ssi.Interfaces.TotalStation.File;
-using Trimble.Ssi.Interfaces.TotalStation.Filters;
-using Trimble.Ssi.Interfaces.TotalStation.Mounting;
-using Trimble.Ssi.Interfaces.TotalStation.Capabilities;
-using Trimble.Ssi.Interfaces.TotalStation.MessageBlocks;
 using Trimble.Ssi.Interfaces.Vision;
-using Trimble.Ssi.Interfaces.Vision.Mount;
 using Trimble.Csi.IO;
 using System.Drawing.Imaging;
 

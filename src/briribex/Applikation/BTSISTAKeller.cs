@@ -4,25 +4,13 @@ using System.Linq;
 using System.Drawing;
 
 using Trimble.Ssi;
-using Trimble.Ssi.Core;
 using Trimble.Ssi.Interfaces;
 using Trimble.Ssi.Interfaces.Gnss;
 using Trimble.Ssi.Interfaces.TotalStation;
 using Trimble.Ssi.Interfaces.Vision;
 using Trimble.Ssi.Interfaces.Scanner;
-using Trimble.Ssi.Interfaces.Scanner.FrameExtension;
 using Trimble.Ssi.Interfaces.Scanner.Points;
 using Trimble.Ssi.Interfaces.Vision.Image;
-using Trimble.Ssi.Interfaces.Utilities.Connection;
-using Trimble.Ssi.Interfaces.Utilities.DataTransfer;
-using Trimble.Ssi.Interfaces.Utilities.Frame;
-using Trimble.Ssi.Interfaces.Utilities.Instrument;
-using Trimble.Ssi.Interfaces.Utilities.Observation;
-using Trimble.Ssi.Interfaces.Utilities.Servicelife;
-using Trimble.Ssi.Interfaces.Utilities.SI;
-using Trimble.Ssi.Interfaces.Utilities.Types;
-using Trimble.Ssi.Interfaces.Utilities.TotalStation;
-using Trimble.Contracts.Data;
 using Trimble.Sil;
 using Trimble.Sil.Interfaces;
 

@@ -157,7 +157,7 @@ namespace RALVITEC
 				ConnectionSettings obVerbindung = null;
 				switch (uiVerbindungsart)
 				{
-					case RALVITECVerbindungsart.vaCOM:
+					case RALVITEC_SENSOR_CONNECT_SERIELL:
 						uint uiPort;
 						if (obArgs.UnsignedIntegerGet(out uiPort))
 						{
@@ -178,12 +178,12 @@ namespace RALVITEC
 						}
 						break;
 
-					case RALVITECVerbindungsart.vaUSB:
+					case RALVITEC_SENSOR_CONNECT_USB:
 						obVerbindung = new ConnectionSettings(ConnectionType.Usb);
 						break;
 
-					case RALVITECVerbindungsart.vaIP1:
-					case RALVITECVerbindungsart.vaIP2:
+					case RALVITEC_SENSOR_CONNECT_IP:
+					case RALVITEC_SENSOR_CONNECT_INTERN:
 						string sHost;
 						uint uiIPPort;
 						if ((obArgs.StringGet(out sHost)) && (obArgs.UnsignedIntegerGet(out uiIPPort)))
@@ -206,7 +206,7 @@ namespace RALVITEC
 						}
 						break;
 
-					case RALVITECVerbindungsart.vaBluetoothUSB:
+					case RALVITEC_SENSOR_CONNECT_BTS:
 						if (obArgs.UnsignedIntegerGet(out uiPort))
 						{
 							try
@@ -226,7 +226,7 @@ namespace RALVITEC
 						}
 						break;
 
-					case RALVITECVerbindungsart.vaBluetooth1:
+					case RALVITEC_SENSOR_CONNECT_BT:
 						if (obArgs.StringGet(out sHost))
 						{
 							try
@@ -246,7 +246,7 @@ namespace RALVITEC
 						}
 						break;
 
-					case RALVITECVerbindungsart.vaRadioSerial:
+					case RALVITEC_SENSOR_CONNECT_RADIO:
 						uint uiRadioKanal;
 						uint uiRadioNetzwerkID;
 						if ((obArgs.UnsignedIntegerGet(out uiPort)) && (obArgs.UnsignedIntegerGet(out uiRadioKanal)) && (obArgs.UnsignedIntegerGet(out uiRadioNetzwerkID)))
@@ -273,7 +273,7 @@ namespace RALVITEC
 						}
 						break;
 
-					case RALVITECVerbindungsart.vaRadioBluetoothUSB:
+					case RALVITEC_SENSOR_CONNECT_RADIO_BTS:
 						if ((obArgs.UnsignedIntegerGet(out uiPort)) && (obArgs.UnsignedIntegerGet(out uiRadioKanal)) && (obArgs.UnsignedIntegerGet(out uiRadioNetzwerkID)))
 						{
 							try
@@ -298,7 +298,7 @@ namespace RALVITEC
 						}
 						break;
 
-					case RALVITECVerbindungsart.vaRadioBluetooth:
+					case RALVITEC_SENSOR_CONNECT_RADIO_BT:
 						if ((obArgs.StringGet(out sHost)) && (obArgs.UnsignedIntegerGet(out uiRadioKanal)) && (obArgs.UnsignedIntegerGet(out uiRadioNetzwerkID)))
 						{
 							try
@@ -323,7 +323,7 @@ namespace RALVITEC
 						}
 						break;
 
-					case RALVITECVerbindungsart.vaRadioWLan:
+					case RALVITEC_SENSOR_CONNECT_WIFI:
 						obVerbindung = new ConnectionSettings(ConnectionType.Wifi);
 						break;						
 					
@@ -534,6 +534,31 @@ namespace RALVITEC
 			obResult.StringSet(sSerial);
 			obResult.StringSet(sFirmware);
 			obResult.BooleanSet(obPower != null);
+		}
+
+		/// <summary>
+		/// Liefert den Ladezustand der Batterie in Prozent
+		/// </summary>
+		private void SensorPower(RALVITECMessageBlockRead obArgs, RALVITECMessageBlockWrite obResult)
+		{
+			if (obSensor == null) return;
+			if (obPower == null) return;
+
+			bool oOK = true;
+			uint uiLadezustand = 0;
+			try
+			{
+				uiLadezustand = (uint) obPower.GetBatteryLevel();
+			}
+			catch (Exception obException)
+			{
+				DoMessageException(obException);
+				oOK = false;
+			}
+
+			obResult.Length(4 + 4);
+			obResult.BooleanSet(oOK);
+			obResult.UnsignedIntegerSet(uiLadezustand);
 		}
 
 
