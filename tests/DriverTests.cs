@@ -9,7 +9,7 @@ namespace RALVITEC.Tests
         public void DriverOutsideDriversFolderIsRefused()
         {
             Host host = new Host();
-            Assert.False(host.CommandOk(R.MSG_RALVITEC_DRIVER_LOAD, "../x.dll"));
+            Assert.False(host.CommandOk(R.MSG_RALVITEC_DRIVER_LOAD, "../Simulator.dll"));
         }
 
         [Fact]

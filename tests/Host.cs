@@ -16,10 +16,13 @@ namespace RALVITEC.Tests
         public readonly List<KeyValuePair<uint, byte[]>> Events = new List<KeyValuePair<uint, byte[]>>();
         public Func<uint, byte[], byte[]> Answer = (id, args) => null;
         public Action Loop = () => { };
-        public static readonly string Folder = Path.GetDirectoryName(typeof(Host).Assembly.Location);
+        public static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(Host).Assembly.CodeBase).LocalPath);
 
-        public Host()
+        /// <summary>A host whose simulated world is the given scene (written as Simulator.scene into the current folder).</summary>
+        public Host(string scene = "")
         {
+            Environment.CurrentDirectory = Folder;
+            File.WriteAllText(Path.Combine(Folder, "Simulator.scene"), scene);
             Plugin.EventMessage += (id, args) =>
             {
                 if (id == R.MSG_RALVITEC_EVENT_MESSAGE_LOOP)
@@ -32,6 +35,16 @@ namespace RALVITEC.Tests
             };
             Plugin.EventCommand += (id, args) => Answer(id, args);
             Message(R.MSG_RALVITEC_INIT, "Tests", Folder);
+        }
+
+        /// <summary>Driver loaded, sensor created and connected over USB.</summary>
+        public static Host Connected(string scene)
+        {
+            Host host = new Host("connections Usb\n" + scene);
+            if (!host.CommandOk(R.MSG_RALVITEC_DRIVER_LOAD, "Simulator.dll") || !host.CommandOk(R.MSG_RALVITEC_SENSOR_CREATE) ||
+                !host.CommandOk(R.MSG_RALVITEC_SENSOR_CONNECT, R.RALVITEC_SENSOR_CONNECT_USB))
+                throw new InvalidOperationException("not connected: " + string.Join(" | ", host.Texts()));
+            return host;
         }
 
         public static byte[] Pack(object[] args)
