@@ -38,6 +38,8 @@ namespace Simulator
         public SimulatorSensor(Scene scene)
         {
             Scene = scene;
+            Hz = scene.Number("telescope", 0, 0);
+            V = scene.Number("telescope", 1, Math.PI / 2);
             if (scene.Has("instrument")) Add<ISsiSensorProperties>(new Properties(scene.Line("instrument")));
             if (scene.Has("power")) Add<ISsiPower>(new Power((int)scene.Number("power", 0, 0)));
             AddTotalStation();

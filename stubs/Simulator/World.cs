@@ -1,7 +1,7 @@
 // The simulated instrument: the telescope's pointing and the geometry of the scene, shared by the total-station,
 // camera and scanner parts. Angles in radian: Hz clockwise from north, V zenith angle; V above pi is face 2.
 // Scene lines: "prism HZ V SD" (face-1 angles and slope distance of a prism), "surface H" (the ground, H metres
-// below the trunnion axis).
+// below the trunnion axis), "telescope HZ V" (where the telescope points at the start).
 using System;
 
 namespace Simulator
