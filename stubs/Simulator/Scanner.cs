@@ -356,7 +356,10 @@ namespace Simulator
                     if (vertices == null) throw new SensorException("The frame has no vertices.");
                     List<double> hz = new List<double> { vertices[0].HorizontalAngle };
                     for (int k = 1; k < vertices.Count; k++)
-                        hz.Add(hz[k - 1] + Math.IEEERemainder(vertices[k].HorizontalAngle - vertices[k - 1].HorizontalAngle, 2 * Math.PI));
+                    {
+                        double h = vertices[k].HorizontalAngle, turned = hz[k - 1] + Math.IEEERemainder(h - vertices[k - 1].HorizontalAngle, 2 * Math.PI);
+                        hz.Add(h + 2 * Math.PI * Math.Round((turned - h) / (2 * Math.PI)));   // the vertex's own value, whole turns added
+                    }
                     List<double> v = vertices.Select(p => p.VerticalAngle).ToList();
                     double left = hz.Min(), top = v.Min();
                     return Grid(left, top, hz.Max() - left, v.Max() - top, dh, dv).Where(d => Inside(hz, v, left + Normalize(d[0] - left), d[1]));
