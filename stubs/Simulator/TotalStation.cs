@@ -148,7 +148,7 @@ namespace Simulator
             public void Start(Action tick)
             {
                 Stop();
-                ticker = sensor.Keep(new Ticker(200, tick));
+                ticker = sensor.Keep(new Ticker(100, tick));
             }
 
             public void Stop()
@@ -166,7 +166,7 @@ namespace Simulator
 
             public IAsyncResult BeginMeasure(MeasurementSettings settings, AsyncCallback callback, object state)
             {
-                return Async.Run(settings.MeasurementType == MeasurementType.DualFace ? 600 : 300, () => (object)station.Measure(), cancel);
+                return Async.Run(settings.MeasurementType == MeasurementType.DualFace ? 400 : 200, () => (object)station.Measure(), cancel);
             }
 
             public IObservationContainer EndMeasure(IAsyncResult result) { return Async.End<IObservationContainer>(result); }
@@ -252,7 +252,7 @@ namespace Simulator
             {
                 TurnTo turn = (TurnTo)parameter;
                 SimulatorSensor sensor = station.Sensor;
-                return Async.Run(300, () =>
+                return Async.Run(200, () =>
                 {
                     double hz = sensor.Hz, v = sensor.V;
                     if (turn.Type == TurnToParameterType.Angle)
@@ -315,7 +315,7 @@ namespace Simulator
             {
                 SearchWindow window = (SearchWindow)parameter;
                 SimulatorSensor sensor = station.Sensor;
-                return Async.Run(500, () =>
+                return Async.Run(300, () =>
                 {
                     double hz, v, sd;
                     if (!sensor.Prism(out hz, out v, out sd)) throw new NoTargetException("No prism found.");
