@@ -1132,6 +1132,7 @@ namespace RALVITEC
                obPolarKameraVideo.iVideoZoom = iNeueStufe;
                PolarVideoParameterUpdate();
                oPolarVideoInZoom = false;
+               bResult = true;
             } // if ((iNeueStufe > 0) && (iNeueStufe <= obPolarKameraVideo.iVideoZoomMaximum))
          } // if (obArgs.IntegerGet(out iNeueStufe))
 

@@ -51,7 +51,7 @@ namespace RALVITEC
                     {
                         try
                         {
-                            if (obCapture.CaptureType == CaptureType.SpatialImage)
+                            if (obCapture.CaptureType == CaptureType.Image)
                             {
                                 ISpatialImage obSpatialImage;
                                 if (PolarExtractSpatialImage(obCapture as IImageCapture, out obSpatialImage))
