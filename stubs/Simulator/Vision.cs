@@ -56,10 +56,10 @@ namespace Simulator
                 return camera;
             }
 
-            /// <summary>The width and height in a resolution's name (QXGA2048x1536: 2048, 1536).</summary>
-            private static int[] Size(Resolution resolution)
+            /// <summary>A resolution by the size in its name, as the plug-in names it (QXGA2048x1536: 2048x1536).</summary>
+            private static string Name(Resolution resolution)
             {
-                return Regex.Match(resolution.ToString(), @"(\d+)x(\d+)$").Groups.Cast<Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+                return Regex.Match(resolution.ToString(), @"\d+x\d+$").Value;
             }
 
             private static int[] Size(string text)
@@ -111,7 +111,7 @@ namespace Simulator
                     Resolutions = w.Skip(12).Select(text =>
                     {
                         foreach (Resolution resolution in Enum.GetValues(typeof(Resolution)))
-                            if (string.Join("x", Size(resolution)) == text) return resolution;
+                            if (Name(resolution) == text) return resolution;
                         throw new FormatException("Unknown resolution " + text + " in the scene's camera line.");
                     }).ToList();
                     if (Resolutions.Count > 0)
@@ -222,7 +222,7 @@ namespace Simulator
                         CameraPositionX = dx, CameraPositionY = dy, CameraPositionZ = dz,
                         RotationX = v, RotationZ = Normalize(hz + Sensor.HzOffset), PixelSize = pixelSize,
                     };
-                    double phz, pv, sd;
+                    double phz, pv, sd;   // to the prism when the line of sight meets it, else to the ground
                     if (!Sensor.Prism(out phz, out pv, out sd) || !Sensor.PrismNear(hz, v, 1e-4)) sd = Sensor.SurfaceDistance(hz, v);
                     capture.SlopeDistance = sd;
                     if (double.IsNaN(sd)) capture.Present.Remove(ImagingPropertyType.SlopeDistance);
@@ -231,7 +231,7 @@ namespace Simulator
 
                 public Capture TakeStill()
                 {
-                    return Take(Size(Resolution), 1);
+                    return Take(Size(Name(Resolution)), 1);
                 }
 
                 public Capture TakeFrame()
@@ -307,6 +307,7 @@ namespace Simulator
             private class Video : ICameraFeatureVideo
             {
                 private readonly Camera camera;
+                private readonly object gate = new object();
                 private Ticker ticker;
 
                 public Video(Camera camera) { this.camera = camera; }
@@ -328,17 +329,30 @@ namespace Simulator
                 {
                     return Async.Run(100, () =>
                     {
-                        camera.Apply(parameters);
-                        if (ticker != null) ticker.Dispose();
-                        ticker = camera.Sensor.Keep(new Ticker(100, () => VideoUpdate?.Invoke(this, new VideoStreamingUpdateEventArgs(camera.TakeFrame()))));
+                        lock (gate)
+                        {
+                            camera.Apply(parameters);
+                            if (ticker != null) ticker.Dispose();
+                            ticker = camera.Sensor.Keep(new Ticker(100, Frame));
+                        }
                     });
+                }
+
+                /// <summary>One frame; under the gate, so that none comes after a change or stop has ended.</summary>
+                private void Frame()
+                {
+                    lock (gate)
+                        if (ticker != null) VideoUpdate?.Invoke(this, new VideoStreamingUpdateEventArgs(camera.TakeFrame()));
                 }
 
                 public void EndStartVideo(IAsyncResult result) { Async.End(result); }
 
                 public IAsyncResult BeginChangeVideo(IEnumerable<IVideoCaptureParameter> parameters, AsyncCallback callback, object state)
                 {
-                    return Async.Run(50, () => camera.Apply(parameters));
+                    return Async.Run(50, () =>
+                    {
+                        lock (gate) camera.Apply(parameters);
+                    });
                 }
 
                 public void EndChangeVideo(IAsyncResult result) { Async.End(result); }
@@ -347,8 +361,11 @@ namespace Simulator
                 {
                     return Async.Run(50, () =>
                     {
-                        if (ticker != null) ticker.Dispose();
-                        ticker = null;
+                        lock (gate)
+                        {
+                            if (ticker != null) ticker.Dispose();
+                            ticker = null;
+                        }
                     });
                 }
 
