@@ -186,7 +186,7 @@ namespace Simulator
         private abstract class EpochStream
         {
             protected readonly Receiver Receiver;
-            private Ticker ticker;
+            private volatile Ticker ticker;
 
             public event EventHandler<PositioningObservationEventArgs> NewPositioningObservations;
 
@@ -300,7 +300,7 @@ namespace Simulator
             private static readonly SatelliteMaskParameterType[] TrackTypes = { SatelliteMaskParameterType.TrackGps, SatelliteMaskParameterType.TrackGlonass,
                 SatelliteMaskParameterType.TrackGalileo, SatelliteMaskParameterType.TrackBeidou, SatelliteMaskParameterType.TrackSbas, SatelliteMaskParameterType.TrackQzss };
             private readonly Receiver receiver;
-            private Ticker ticker;
+            private volatile Ticker ticker;
 
             public event EventHandler<SatelliteUpdateEventArgs> SatellitesUpdate;
 
@@ -405,7 +405,7 @@ namespace Simulator
         private class BubblePart : ISsiElectronicBubble
         {
             private readonly Receiver receiver;
-            private Ticker ticker;
+            private volatile Ticker ticker;
 
             public event EventHandler<ElectronicBubbleStateChangedEventArgs> ElectronicBubbleStateChanged;
             public event EventHandler<TiltValuesChangedEventArgs> TiltValuesChanged;
