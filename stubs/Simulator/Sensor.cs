@@ -175,8 +175,8 @@ namespace Simulator
             public int Channel { get; set; }
             public int NetworkId { get; set; }
             public BluetoothParameter BluetoothParameter { get; set; }
-            public BluetoothParameter CreateBluetoothParameter(int port) { return new BluetoothParameter(port, null); }
-            public BluetoothParameter CreateBluetoothParameter(string address) { return new BluetoothParameter(0, address); }
+            public BluetoothParameter CreateBluetoothParameter(int port) { return new BluetoothParameter(); }
+            public BluetoothParameter CreateBluetoothParameter(string address) { return new BluetoothParameter(); }
         }
 
         private class Properties : ISsiSensorProperties, ISensorNameProperty, ISensorModelProperty, ISensorSerialNumberProperty, ISensorFirmwareProperty

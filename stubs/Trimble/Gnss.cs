@@ -7,7 +7,7 @@ using Trimble.Ssi.Interfaces.Gnss.Positioning;
 
 namespace Trimble.Ssi.Interfaces.Gnss
 {
-    public enum MotionSensorState { Unknown, NotStreamingTilt, TiltSensorNotCalibrated, Stable, Moving }
+    public enum MotionSensorState { Unknown, NotStreamingTilt, TiltSensorNotCalibrated, Stable }
 
     public enum PositionRate { Seconds_0_05, Seconds_0_1, Seconds_0_2, Seconds_0_5, Seconds_1_0, Rate5Hz }
 
@@ -75,9 +75,9 @@ namespace Trimble.Ssi.Interfaces.Gnss.Positioning
 
     public enum SolutionType { Autonomous, Float, Rtk, RtkLbSingleRefNtrip, RtkLbMultiRefNtrip, RtkNbNtrip, Xp, Xdp, DirectIp, Beacon }
 
-    public enum RTKErrorStatus { OK, SINGULAR, CONERGENCE }
+    public enum RTKErrorStatus { SINGULAR, CONERGENCE }
 
-    public enum IMUAlignmentStatus { I_NOT_ALIGNED, I_ALIGNED }
+    public enum IMUAlignmentStatus { I_ALIGNED }
 
     public enum TiltSensorCalibrationState { NotCalibrated, Calibrated }
 
@@ -178,7 +178,7 @@ namespace Trimble.Ssi.Interfaces.Gnss.InertialNavigation
 
 namespace Trimble.Ssi.Interfaces.Gnss.Satellites
 {
-    public enum SatelliteType { Gps, Glonass, Galileo, Beidou, Sbas, Qzss }
+    public enum SatelliteType { Gps, Glonass, Galileo, Beidou }
 
     public enum SatelliteMaskParameterType
     {

@@ -103,12 +103,7 @@ namespace Trimble.Ssi.Connection
     }
 
     /// <summary>Bluetooth peer: a local port, or a 12 digit address.</summary>
-    public class BluetoothParameter
-    {
-        public BluetoothParameter(int port, string address) { Port = port; Address = address; }
-        public int Port { get; private set; }
-        public string Address { get; private set; }
-    }
+    public class BluetoothParameter { }
 
     public class ConnectionSettings
     {

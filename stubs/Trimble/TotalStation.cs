@@ -354,7 +354,7 @@ namespace Trimble.Ssi.Interfaces.Tilt
         public StreamingState StreamingState { get; private set; }
     }
 
-    public enum TiltState { INVALID, VALID, OUT_OF_RANGE }
+    public enum TiltState { VALID, OUT_OF_RANGE }
 
     public class TiltValues
     {

@@ -63,7 +63,7 @@ namespace Trimble.Ssi.Interfaces.Vision.Camera
 
 namespace Trimble.Ssi.Interfaces.Vision.Focus
 {
-    public enum FocusMode { Infinity, Manual, Auto }
+    public enum FocusMode { Infinity, Manual }
 }
 
 namespace Trimble.Ssi.Interfaces.Vision.Video
@@ -154,7 +154,7 @@ namespace Trimble.Ssi.Interfaces.Vision.Image
         WVGA752x480, XGA1024x768, QXGA2048x1536, FiveMP2592x1944, EightMP3296x2472
     }
 
-    public enum CaptureType { Image, SpatialImage }
+    public enum CaptureType { Image }
 
     public enum FlipType { None, Horizontal, CameraFlip }
 
