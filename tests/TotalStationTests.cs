@@ -276,6 +276,18 @@ namespace RALVITEC.Tests
         }
 
         [Fact]
+        public void LaserPointerTargetReportsItsLaserOnAndOff()
+        {
+            Host host = Station("target LaserPointerAdvanced\n");
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_POLAR_REFLEKTOR, false, 1u, ""));
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_POLAR_PARAMETER_SET, double.NaN, double.NaN, false, false, false, true, 1u));
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_POLAR_LASERPOINTER, true));
+            Assert.Equal(new object[] { true, true, true }, Read(host, R.MSG_RALVITEC_POLAR_LASERPOINTER_INFO, "bbb"));
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_POLAR_LASERPOINTER, false));
+            Assert.Equal(new object[] { true, true, false }, Read(host, R.MSG_RALVITEC_POLAR_LASERPOINTER_INFO, "bbb"));
+        }
+
+        [Fact]
         public void TrackLightWorksWithThePrismTarget()
         {
             Host host = Station();

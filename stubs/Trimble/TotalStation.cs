@@ -57,7 +57,7 @@ namespace Trimble.Ssi.Interfaces.TotalStation.Targets
 
     public enum TargetState { NoTarget, VALID, OnTargetAndLocked = VALID }
 
-    public enum LaserPointerOperationMode { OFF, Off = OFF, Distance, Dim, Flickering, Blinking }
+    public enum LaserPointerOperationMode { OFF, Off = OFF, Distance = OFF, Dim, Flickering, Blinking }
 
     public enum TrimbleMultiTrackCheckIdMode { Default, Off }
 
