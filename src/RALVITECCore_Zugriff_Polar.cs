@@ -1093,7 +1093,7 @@ namespace RALVITEC
                if (dVb > dVt)
                   dVHoehe = dVb - dVt;
                else
-                  dVHoehe = 2 * Math.PI - dVt + dVb;
+                  dVHoehe = dVt - dVb;
             } // if (bResult)
          } // if (obArgs.IntegerGet(out l), ...
 

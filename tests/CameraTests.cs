@@ -238,6 +238,12 @@ namespace RALVITEC.Tests
             Assert.True(r.B());
             Assert.Equal(0.5 + Math.PI, r.D(), 3);
             Assert.Equal(2 * Math.PI - 1.4, r.D(), 2);
+            // a box's height is the V between its corners
+            Func<int, int, double> v = (x, y) => { Reader c = Ask(host, R.MSG_RALVITEC_POLAR_BILDPOSITION_XY, x, y); c.B(); c.D(); return c.D(); };
+            r = Ask(host, R.MSG_RALVITEC_POLAR_BILDPOSITION_LTRB, frame.X - 20, frame.Y - 20, frame.X + 20, frame.Y + 20);
+            Assert.True(r.B());
+            r.D(); r.D(); r.D();
+            Assert.Equal(Math.Abs(v(frame.X - 20, frame.Y - 20) - v(frame.X + 20, frame.Y + 20)), r.D(), 9);
             // the grid follows the picture as shown: its top left (the camera's bottom right) lies left of and above the beam
             Assert.True(frame.Grid[0] < 0.5 + Math.PI && frame.Grid[1] > 2 * Math.PI - 1.4);
         }
