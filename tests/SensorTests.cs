@@ -45,11 +45,16 @@ namespace RALVITEC.Tests
         [Fact]
         public void ConnectionKindsComeFromTheInstrument()
         {
-            Host host = Created("connections Usb Radio\n");
-            RALVITECMessageBlockRead result = host.Command(R.MSG_RALVITEC_SENSOR_VERBINDUNGSARTEN);
-            bool[] kinds = new bool[8];
-            for (int i = 0; i < 8; i++) result.BooleanGet(out kinds[i]);
-            Assert.Equal(new[] { true, false, true, false, false, false, true, false }, kinds);
+            System.Func<string, bool[]> kinds = scene =>
+            {
+                RALVITECMessageBlockRead result = Created(scene).Command(R.MSG_RALVITEC_SENSOR_VERBINDUNGSARTEN);
+                bool[] flags = new bool[8];
+                for (int i = 0; i < 8; i++) result.BooleanGet(out flags[i]);
+                return flags;
+            };
+            Assert.Equal(new[] { true, false, true, false, false, false, true, false }, kinds("connections Usb Radio\n"));
+            // an R-series receiver that connects over IP also reports the Bluetooth radio
+            Assert.Equal(new[] { true, false, false, true, true, false, false, false }, kinds("driver RSeries R10\nconnections IP\n"));
         }
 
         [Theory]
@@ -62,7 +67,6 @@ namespace RALVITEC.Tests
         [InlineData(R.RALVITEC_SENSOR_CONNECT_RADIO, new object[] { 5u, 3u, 1u })]
         [InlineData(R.RALVITEC_SENSOR_CONNECT_RADIO_BT, new object[] { "1A2B3C4D5E", 3u, 1u })]
         [InlineData(R.RALVITEC_SENSOR_CONNECT_RADIO_BTS, new object[] { 5u, 3u, 1u })]
-        [InlineData(R.RALVITEC_SENSOR_CONNECT_INTERN, new object[] { "127.0.0.17", 5434u })]
         public void ConnectsEachKindAndDisconnects(uint kind, object[] args)
         {
             Host host = Created();

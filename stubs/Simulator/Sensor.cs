@@ -14,8 +14,8 @@ namespace Simulator
     {
         public IDriverInformation Information { get { return this; } }
         public string Name { get { return "Simulator"; } }
-        /// <summary>The driver family: a scanning total station with cameras (SX series).</summary>
-        public string LicenseName { get { return "SXSeries Simulator"; } }
+        /// <summary>The driver family from the scene line "driver NAME", default a scanning total station with cameras (SX series).</summary>
+        public string LicenseName { get { return string.Join(" ", Scene.Load().Line("driver") ?? new[] { "SXSeries", "Simulator" }); } }
 
         public ISensor CreateSensor()
         {
