@@ -9,6 +9,10 @@
 //   gpstime YYYY-MM-DDTHH:MM:SS   (time of the first epoch, default the sensor's creation)
 //   bubble X Y   (tilt of the pole towards north and east in radian: adds the bubble and the tilted measurement)
 //   calibrated bubble tilted   (what starts calibrated)
+//   imu ALIGNEPOCHS   (with bubble: inertial navigation instead of the tilted measurement; switched on, the IMU aligns
+//       over that many epochs)
+//   magnetometer DIRECTION STRENGTH   (with bubble: the tilted measurement takes the magnetometer calibration and
+//       alignment instead of the bias calibration; its epochs carry these disturbances in percent)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,6 +23,7 @@ using Trimble.Ssi.Interfaces.Gnss;
 using Trimble.Ssi.Interfaces.Gnss.Antenna;
 using Trimble.Ssi.Interfaces.Gnss.Calibration;
 using Trimble.Ssi.Interfaces.Gnss.ElectronicBubble;
+using Trimble.Ssi.Interfaces.Gnss.InertialNavigation;
 using Trimble.Ssi.Interfaces.Gnss.Positioning;
 using Trimble.Ssi.Interfaces.Gnss.Rtk;
 using Trimble.Ssi.Interfaces.Gnss.RtkInitialization;
@@ -39,7 +44,8 @@ namespace Simulator
             Add<ISsiRtkSurvey>(receiver.Survey);
             Add<ISsiRtkInitialization>(new RtkInitialization(receiver));
             if (!Scene.Has("bubble")) return;
-            Add<ISsiTiltedMeasurementBeta>(new Tilted(receiver));
+            if (Scene.Has("imu")) Add<ISsiInertialNavigation>(new InertialNavigation(receiver));
+            else Add<ISsiTiltedMeasurementBeta>(new Tilted(receiver));
             Add<ISsiElectronicBubble>(receiver.Bubble);
             Add<ISsiCalibration>(new Calibrations(receiver));
         }
@@ -67,7 +73,11 @@ namespace Simulator
             public double MinElevation;
             public readonly Dictionary<SatelliteType, double> Masks = new Dictionary<SatelliteType, double>();
             public readonly HashSet<string> Options = new HashSet<string>();
-            public volatile bool BubbleCalibrated, TiltCalibrated;
+            public volatile bool BubbleCalibrated, TiltCalibrated, MagnetometerCalibrated, MagnetometerAligned;
+            public readonly bool Magnetometer;
+            public readonly int AlignEpochs;
+            public volatile InertialNavigationMode ImuMode = InertialNavigationMode.Off;
+            public volatile int ImuEpochs;   // epochs since the IMU was switched on
 
             public Receiver(SimulatorSensor sensor)
             {
@@ -86,6 +96,8 @@ namespace Simulator
                 string[] calibrated = scene.Line("calibrated") ?? new string[0];
                 BubbleCalibrated = calibrated.Contains("bubble");
                 TiltCalibrated = calibrated.Contains("tilted");
+                Magnetometer = scene.Has("magnetometer");
+                AlignEpochs = (int)scene.Number("imu", 0, 0);
                 Survey = new RtkSurvey(this);
                 Bubble = new BubblePart(this);
             }
@@ -102,6 +114,8 @@ namespace Simulator
 
             public double TiltX { get { return Sensor.Scene.Number("bubble", 0, 0); } }
             public double TiltY { get { return Sensor.Scene.Number("bubble", 1, 0); } }
+
+            public bool Aligned { get { return ImuMode != InertialNavigationMode.Off && ImuEpochs >= AlignEpochs; } }
 
             /// <summary>The satellites in view of the receiver's constellations; used when tracked and above the masks.</summary>
             public List<ISatellite> Satellites()
@@ -122,14 +136,17 @@ namespace Simulator
                 }).ToList();
             }
 
-            /// <summary>Epoch number index since positioning started; the tilted measurement compensates the pole's tilt.</summary>
-            public Observations Epoch(int index, bool tilted)
+            /// <summary>Epoch number index since positioning started; the tilted measurement and the switched-on IMU compensate
+            /// the pole's tilt. An occupation (a list) averages its epochs and counts them.</summary>
+            public Observations Epoch(int index, bool tilted, List<double[]> occupation)
             {
                 string[] e = epochs[index % epochs.Count];
                 Func<int, double> n = i => Scene.ParseNumber(e[i]);
                 Observations o = new Observations();
                 o.Add(new TimeObservation { GpsTime = start.AddMilliseconds(emitted++ * Milliseconds(Rate)) });
                 o.Add(new MotionObservation { State = Parse<MotionState>(e[4]) });
+                if (ImuMode != InertialNavigationMode.Off)
+                    o.Add(new AlignmentObservation { AlignmentStatus = ImuEpochs++ < AlignEpochs ? IMUAlignmentStatus.I_ALIGNING : IMUAlignmentStatus.I_ALIGNED });
                 if (Satellites().Count(s => s.Used) < 4) return o.Add(new SolutionObservation { SolutionType = SolutionType.Autonomous });
                 SolutionType solution = Parse<SolutionType>(e[3]);
                 bool corrected = solution == SolutionType.Float || solution.ToString().StartsWith("Rtk");
@@ -142,20 +159,26 @@ namespace Simulator
                 if (Survey.Active && undulation) o.Add(new UndulationObservation { Deviation = n(11) });
 
                 double lat = n(0) * Math.PI / 180, lon = n(1) * Math.PI / 180, height = n(2), pole = AntennaHeight;
+                if (occupation != null)
+                {
+                    occupation.Add(new[] { lat, lon, height });
+                    lat = occupation.Average(p => p[0]);
+                    lon = occupation.Average(p => p[1]);
+                    height = occupation.Average(p => p[2]);
+                    o.Add(new EpochObservation { Epoch = occupation.Count });
+                }
                 o.Add(new CoordinateObservation { Coordinates = new Coordinates(lat, lon, height) });
                 o.Add(new PrecisionObservation { HorizontalPrecision = n(5), VerticalPrecision = n(6) });
                 o.Add(new SigmaObservation { SigmaNorth = n(5) / Math.Sqrt(2), SigmaEast = n(5) / Math.Sqrt(2) });
-                if (tilted)
-                {
-                    o.Add(new GroundObservation { Coordinates = new Coordinates(lat - pole * Math.Sin(TiltX) / EarthRadius,
-                        lon - pole * Math.Sin(TiltY) / (EarthRadius * Math.Cos(lat)), height - pole * Math.Cos(TiltX) * Math.Cos(TiltY)) });
-                    o.Add(new TiltObservation { Pitch = TiltX, Roll = TiltY });
-                }
-                else
-                {
-                    o.Add(new GroundObservation { Coordinates = new Coordinates(lat, lon, height - pole) });
-                    o.Add(new GroundPrecisionObservation { HorizontalPrecision = n(5), VerticalPrecision = n(6) });
-                }
+                bool compensated = tilted || ImuMode != InertialNavigationMode.Off;
+                double x = compensated ? TiltX : 0, y = compensated ? TiltY : 0;
+                o.Add(new GroundObservation { Coordinates = new Coordinates(lat - pole * Math.Sin(x) / EarthRadius,
+                    lon - pole * Math.Sin(y) / (EarthRadius * Math.Cos(lat)), height - pole * Math.Cos(x) * Math.Cos(y)) });
+                if (tilted) o.Add(new TiltObservation { Pitch = TiltX, Roll = TiltY });
+                else o.Add(new GroundPrecisionObservation { HorizontalPrecision = n(5), VerticalPrecision = n(6) });
+                if (tilted && Magnetometer)
+                    o.Add(new DisturbanceObservation { MagneticDirectionDisturbance = Sensor.Scene.Number("magnetometer", 0, 0),
+                        MagneticStrengthDisturbance = Sensor.Scene.Number("magnetometer", 1, 0) });
                 double pdop = Math.Sqrt(n(7) * n(7) + n(8) * n(8));
                 return o.Add(new DopObservation { HDOP = n(7), VDOP = n(8), TDOP = n(9), PDOP = pdop, GDOP = Math.Sqrt(pdop * pdop + n(9) * n(9)) });
             }
@@ -172,6 +195,14 @@ namespace Simulator
         private class GroundPrecisionObservation : IGroundPrecisionObservation { public double HorizontalPrecision { get; set; } public double VerticalPrecision { get; set; } }
         private class SigmaObservation : IPositionSigmaObservation { public double SigmaNorth { get; set; } public double SigmaEast { get; set; } }
         private class TiltObservation : ITiltObservation { public double Pitch { get; set; } public double Roll { get; set; } }
+        private class AlignmentObservation : IIMUAlignmentStatusObservation { public IMUAlignmentStatus AlignmentStatus { get; set; } }
+        private class EpochObservation : IEpochObservation { public int Epoch { get; set; } }
+
+        private class DisturbanceObservation : IMagneticDisturbanceObservation
+        {
+            public double MagneticDirectionDisturbance { get; set; }
+            public double MagneticStrengthDisturbance { get; set; }
+        }
 
         private class DopObservation : IExtendedDilutionOfPrecisionObservation
         {
@@ -196,10 +227,11 @@ namespace Simulator
             {
                 Stop();
                 int index = 0;
+                List<double[]> occupation = !tilted && Receiver.Motion == MotionState.BeginOccupation ? new List<double[]>() : null;
                 Ticker own = null;
                 own = ticker = Receiver.Sensor.Keep(new Ticker(Receiver.Milliseconds(Receiver.Rate), () =>
                 {
-                    if (ticker == own) NewPositioningObservations?.Invoke(this, new PositioningObservationEventArgs(Receiver.Epoch(index++, tilted)));
+                    if (ticker == own) NewPositioningObservations?.Invoke(this, new PositioningObservationEventArgs(Receiver.Epoch(index++, tilted, occupation)));
                 }));
             }
 
@@ -266,6 +298,32 @@ namespace Simulator
                     Start(true);
                 });
             }
+        }
+
+        /// <summary>The IMU: switched on, it aligns over the scene's epochs; stable once the bias calibration is done.</summary>
+        private class InertialNavigation : ISsiInertialNavigation
+        {
+            private readonly Receiver receiver;
+
+            public InertialNavigation(Receiver receiver) { this.receiver = receiver; }
+
+            public MotionSensorState ImuState { get { return receiver.TiltCalibrated ? MotionSensorState.Stable : MotionSensorState.TiltSensorNotCalibrated; } }
+
+            public bool IsSupported(InertialNavigationMode mode) { return mode != InertialNavigationMode.Initialized; }
+
+            public InertialNavigationMode GetInertialNavigationMode() { return receiver.Aligned ? InertialNavigationMode.Initialized : receiver.ImuMode; }
+
+            public IAsyncResult BeginSetInertialNavigationMode(InertialNavigationMode mode, AsyncCallback callback, object state)
+            {
+                return Async.Run(100, () =>
+                {
+                    if (!IsSupported(mode)) throw new OperationNotSupportedException(mode.ToString());
+                    if (mode != receiver.ImuMode) receiver.ImuEpochs = 0;
+                    receiver.ImuMode = mode;
+                });
+            }
+
+            public void EndSetInertialNavigationMode(IAsyncResult result) { Async.End(result); }
         }
 
         private class Satellite : ISatellite
@@ -463,19 +521,30 @@ namespace Simulator
             public void EndStopStreamingTiltValues(IAsyncResult result) { Async.End(result); }
         }
 
-        /// <summary>The bubble's tilt-sensor calibration and the tilted measurement's bias calibration.</summary>
+        /// <summary>The bubble's tilt-sensor calibration and the tilted measurement's bias calibration, or with a
+        /// magnetometer its calibration and alignment (both done: the tilted measurement is calibrated).</summary>
         private class Calibrations : ISsiCalibration
         {
             private readonly Receiver receiver;
 
             public Calibrations(Receiver receiver) { this.receiver = receiver; }
 
-            public bool HasCalibration(CalibrationType type) { return type == CalibrationType.TiltSensorCalibration; }
-            public bool HasCalibration(CalibrationTypeGNSS type) { return type == CalibrationTypeGNSS.BiasCalibration; }
+            public bool HasCalibration(CalibrationType type) { return type == CalibrationType.TiltSensorCalibration || receiver.Magnetometer; }
+            public bool HasCalibration(CalibrationTypeGNSS type) { return type == CalibrationTypeGNSS.BiasCalibration && !receiver.Magnetometer; }
 
             public T GetCalibration<T>(CalibrationType type)
             {
                 if (!HasCalibration(type)) throw new OperationNotSupportedException(type.ToString());
+                if (type == CalibrationType.MagnetometerCalibration) return (T)(object)new MagnetometerCalibration(() =>
+                {
+                    receiver.MagnetometerCalibrated = true;
+                    receiver.TiltCalibrated = receiver.MagnetometerAligned;
+                });
+                if (type == CalibrationType.MagnetometerAlignment) return (T)(object)new MagnetometerAlignment(() =>
+                {
+                    receiver.MagnetometerAligned = true;
+                    receiver.TiltCalibrated = receiver.MagnetometerCalibrated;
+                });
                 return (T)(object)new TiltSensorCalibration(() =>
                 {
                     receiver.BubbleCalibrated = true;

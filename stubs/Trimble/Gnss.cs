@@ -77,7 +77,7 @@ namespace Trimble.Ssi.Interfaces.Gnss.Positioning
 
     public enum RTKErrorStatus { SINGULAR, CONERGENCE }
 
-    public enum IMUAlignmentStatus { I_ALIGNED }
+    public enum IMUAlignmentStatus { I_ALIGNED, I_ALIGNING }
 
     public enum TiltSensorCalibrationState { NotCalibrated, Calibrated }
 
