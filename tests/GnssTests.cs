@@ -148,19 +148,26 @@ namespace RALVITEC.Tests
             Assert.Equal(520 - 1.8 - 0.1 - 0.05, f.D[2], 9);
         }
 
-        [Fact]
-        public void CalibrationsRunTheirStepsWithTheHost()
+        /// <summary>The host answers each calibration step with confirm(); the texts of the steps.</summary>
+        private static List<string> Steps(Host host, Func<bool> confirm)
         {
-            Host host = Receiver();
             List<string> steps = new List<string>();
-            bool confirm = false;
             host.Answer = (id, args) =>
             {
                 string text;
                 new RALVITECMessageBlockRead(args).StringGet(out text);
                 steps.Add(text);
-                return Host.Pack(new object[] { confirm });
+                return Host.Pack(new object[] { confirm() });
             };
+            return steps;
+        }
+
+        [Fact]
+        public void CalibrationsRunTheirStepsWithTheHost()
+        {
+            Host host = Receiver();
+            bool confirm = false;
+            List<string> steps = Steps(host, () => confirm);
             Assert.False(host.CommandOk(R.MSG_RALVITEC_GNSS_LIBELLE_OK));
             Assert.False(host.CommandOk(R.MSG_RALVITEC_GNSS_LIBELLE_KALIBRIEREN));
             Assert.Contains("Der Vorgang wurde abgebrochen.", host.Texts());
@@ -188,6 +195,47 @@ namespace RALVITEC.Tests
             Assert.Equal(48.1 - 2.15 * Math.Sin(0.02) / 6378137 * 180 / Math.PI, f.D[0], 10);
             Assert.Equal(520 - 2.15 * Math.Cos(0.02) * Math.Cos(-0.015), f.D[2], 9);
             Assert.Equal(0.02 + 1.2732395 * 2.0 * Math.Sqrt(Math.Pow(Math.Sin(0.02), 2) + Math.Pow(Math.Sin(0.015), 2)), f.D[5], 9);
+        }
+
+        [Fact]
+        public void InertialNavigationMeasuresOnceAlignedWithTheReceiversOwnEpochCount()
+        {
+            Host host = Receiver(Scene + "imu 10\ncalibrated tilted\n");
+            Assert.True(Parameter(host, 2.0, 10));
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_GNSS_DATEN_SENDEN, true));
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_GNSS_SCHRAEGMESSUNG_OK));
+            Assert.False(host.CommandOk(R.MSG_RALVITEC_GNSS_MESSUNG, true));
+            Assert.Equal(Enumerable.Repeat(true, 10).Concat(new[] { false }), Positions(host, 11).Take(11).Select(p => p[0].None));
+
+            // the receiver averages the compensated ground points itself and counts them
+            Clear(host);
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_GNSS_MESSUNG, true));
+            Fix mean = Read(Await(host, R.MSG_RALVITEC_EVENT_GNSS_POSITION, 2, 336)[1])[1];
+            Assert.Equal(new uint[] { 2, 2 }, new[] { mean.Setup, mean.Count });
+            Assert.Equal(520.005 - 2.15 * Math.Cos(0.02) * Math.Cos(-0.015), mean.D[2], 9);
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_GNSS_MESSUNG, false));
+
+            // the pole off switches the IMU off: on again, it aligns anew
+            Assert.True(Parameter(host, double.NaN, 10) && host.CommandOk(R.MSG_RALVITEC_GNSS_DATEN_SENDEN, true));
+            Assert.True(Parameter(host, 2.0, 10) && host.CommandOk(R.MSG_RALVITEC_GNSS_DATEN_SENDEN, true));
+            Assert.False(host.CommandOk(R.MSG_RALVITEC_GNSS_MESSUNG, true));
+        }
+
+        [Fact]
+        public void MagnetometerCalibrationRunsItsTwoStepsAndDisturbedEpochsDontMeasure()
+        {
+            Host host = Receiver(Scene + "magnetometer 60 20\n");
+            List<string> steps = Steps(host, () => true);
+            Assert.False(host.CommandOk(R.MSG_RALVITEC_GNSS_SCHRAEGMESSUNG_OK));
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_GNSS_SCHRAEGMESSUNG_KALIBRIEREN));
+            Assert.Equal(new[] { "Schritt 1", "Schritt 2" }, steps.Select(t => t.Substring(0, 9)));
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_GNSS_SCHRAEGMESSUNG_OK));
+
+            Assert.True(Parameter(host, 2.0, 10));
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_GNSS_DATEN_SENDEN, true));
+            Clear(host);
+            Assert.True(host.CommandOk(R.MSG_RALVITEC_GNSS_MESSUNG, true));
+            Assert.True(Read(Await(host, R.MSG_RALVITEC_EVENT_GNSS_POSITION, 1, 336)[0])[1].None);
         }
 
         [Fact]
