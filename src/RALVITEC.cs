@@ -44,22 +44,22 @@ namespace RALVITEC
 
         public void DoEventMessage(uint Message)
         {
-            EventMessage(Message, null);
+            if (EventMessage != null) EventMessage(Message, null);
         }
 
         public void DoEventMessage(uint Message, RALVITECMessageBlockWrite Args)
         {
-            EventMessage(Message, Args.Bytes);
+            if (EventMessage != null) EventMessage(Message, Args.Bytes);
         }
 
         public void DoEventCommand(uint Command, RALVITECMessageBlockRead Result)
         {
-            Result.Init(EventCommand(Command, null));
+            Result.Init((EventCommand != null) ? EventCommand(Command, null) : null);
         }
 
         public void DoEventCommand(uint Command, RALVITECMessageBlockWrite Args, RALVITECMessageBlockRead Result)
         {
-            Result.Init(EventCommand(Command, Args.Bytes));
+            Result.Init((EventCommand != null) ? EventCommand(Command, Args.Bytes) : null);
         }
     }
 }

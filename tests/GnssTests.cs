@@ -198,6 +198,31 @@ namespace RALVITEC.Tests
         }
 
         [Fact]
+        public void WithoutEventHandlersTheReceiverConnectsAndWithoutAnswersTheCalibrationIsCanceled()
+        {
+            new Host("connections Usb\n" + Scene);      // the scene and the folder
+            RALVITEC plugin = new RALVITEC();
+            bool Ok(uint id, params object[] args)
+            {
+                bool b;
+                return new RALVITECMessageBlockRead(plugin.Command(id, Host.Pack(args))).BooleanGet(out b) && b;
+            }
+            plugin.Message(R.MSG_RALVITEC_INIT, Host.Pack(new object[] { "Tests", Host.Folder }));
+            Assert.True(Ok(R.MSG_RALVITEC_DRIVER_LOAD, "Simulator.dll") && Ok(R.MSG_RALVITEC_SENSOR_CREATE) &&
+                Ok(R.MSG_RALVITEC_SENSOR_CONNECT, R.RALVITEC_SENSOR_CONNECT_USB) && Ok(R.MSG_RALVITEC_GNSS_SENSOR_INTERFACES_CREATE));
+            // with texts but no answers: the step is not confirmed
+            List<string> texts = new List<string>();
+            plugin.EventMessage += (id, args) =>
+            {
+                string text;
+                if (id == R.MSG_RALVITEC_EVENT_MESSAGE && new RALVITECMessageBlockRead(args).StringGet(out text)) texts.Add(text);
+            };
+            Assert.False(Ok(R.MSG_RALVITEC_GNSS_LIBELLE_KALIBRIEREN));
+            Assert.Equal(new[] { "Der Vorgang wurde abgebrochen." }, texts);
+            Assert.True(Ok(R.MSG_RALVITEC_SENSOR_DISCONNECT));
+        }
+
+        [Fact]
         public void InertialNavigationMeasuresOnceAlignedWithTheReceiversOwnEpochCount()
         {
             Host host = Receiver(Scene + "imu 10\ncalibrated tilted\n");
