@@ -1214,6 +1214,8 @@ namespace RALVITEC
       {
          if (oPolarVideoAktiv)
             return;
+         if (obPolarKameraList == null)
+            return;
 
          bool bResult = false;
          string sDateiname = "";

@@ -211,6 +211,10 @@ namespace RALVITEC.Tests
                 r = Ask(host, R.MSG_RALVITEC_POLAR_BILD, "Uebersicht", Path.Combine(folder, "missing"), double.NaN, double.NaN, 0.5, 1.4, true, "");
                 Assert.False(r.B());
                 Assert.Contains("missing", host.Texts().Last());
+
+                // without the interfaces there are no cameras, and no answer
+                host.Command(R.MSG_RALVITEC_POLAR_SENSOR_INTERFACES_FREE);
+                Assert.Null(host.Command(R.MSG_RALVITEC_POLAR_BILD, "Uebersicht", folder, double.NaN, double.NaN, 0.5, 1.4, true, ""));
             }
             finally
             {

@@ -231,6 +231,11 @@ namespace RALVITEC
     /// </summary>
     private bool PolarKameraGet (string sBezeichnung, out RALVITECPolarKameraInformation obKamera)
     {
+      obKamera = null;
+      if ( obPolarKameraList == null )
+      {
+        return false;
+      }
       foreach (RALVITECPolarKameraInformation obKameraVersuch in obPolarKameraList)
       {
         if (obKameraVersuch.sBezeichnung == sBezeichnung)

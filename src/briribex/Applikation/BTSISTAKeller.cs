@@ -25,6 +25,10 @@ namespace RALVITEC
             {
                 return;
             }
+            if (obPolarKameraList == null)
+            {
+                return;
+            }
             bool boSuccess = false;
             double dHorizontal = Double.NaN;
             double dVertical = Double.NaN;
