@@ -1194,6 +1194,8 @@ namespace RALVITEC
                   else
                      iNeueStufe++;
                } // if (obPolarVideoImageCalibration != null)
+               else
+                  break;
             } // while ((iNeueStufe >= iJetzigeStufe) && (iNeueStufe <= obPolarKameraVideo.iVideoZoomMaximum))
             bResult = true;
             oPolarVideoInZoom = false;
