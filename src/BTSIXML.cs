@@ -17,7 +17,7 @@ namespace RALVITEC
 
         ~BTSIXML()
         {
-            Close();
+            try { Close(); } catch { }
         }
 
         public bool Open(string sDatei, string sRootname)
@@ -38,6 +38,7 @@ namespace RALVITEC
             }
             catch
             {
+                if (obXMLWriter != null) obXMLWriter.Close();
                 obXMLWriter = null;
             }
 
