@@ -43,16 +43,18 @@ namespace RALVITEC
                 System.Drawing.Image obImageRaw = System.Drawing.Image.FromStream(obImageStream);
                 iImageWidth = obImageRaw.Width;
                 iImageHeight = obImageRaw.Height;
+                obImageRaw.Dispose();
 
                 sBildname = System.DateTime.Now.ToString("yyyyMMdd") + "-" + System.DateTime.Now.ToString("HHmmss");
                 sBildnameBP = sBildname + ".bp";
                 sBildname = sBildname + ".jpg";
 
-                System.IO.FileStream obStream = new System.IO.FileStream(System.IO.Path.Combine(sBildpfad, sBildname), System.IO.FileMode.Create, System.IO.FileAccess.Write);
-
-                obImageStream.Seek(0, System.IO.SeekOrigin.Begin);
-                obImageStream.CopyTo(obStream);
-                obStream.Close();
+                using (System.IO.FileStream obStream = new System.IO.FileStream(System.IO.Path.Combine(sBildpfad, sBildname), System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                {
+                    obImageStream.Seek(0, System.IO.SeekOrigin.Begin);
+                    obImageStream.CopyTo(obStream);
+                    obStream.Close();
+                }
 
                 oBild = true;
 
@@ -105,7 +107,7 @@ namespace RALVITEC
                     xml.NodeValue("Kameratyp", obKameraNew.sKameratyp);
                     if (oZielmarke)
                     {
-                        if ((obKamera.Eigenschaften & RALVITECPolarKameraEigenschaft.FadenkreuzHauptpunkt) != 0x0000000)
+                        if ((obKameraNew.Eigenschaften & RALVITECPolarKameraEigenschaft.FadenkreuzHauptpunkt) != 0x0000000)
                         {
                             double dColumn, dRow;
 
