@@ -403,6 +403,10 @@ namespace RALVITEC
                                     oErfolgreich = true;
                                 }
                             }
+                            else if (obTarget != null && (String.IsNullOrEmpty(sName) || obPolarTargetDictionary.ContainsKey(sName)))
+                            {
+                                oErfolgreich = true;
+                            }
                         }
                         else
                         {
@@ -422,6 +426,10 @@ namespace RALVITEC
                                         obPolarTargetCurrent = null;
                                     }
                                 }
+                                else
+                                {
+                                    oErfolgreich = true;
+                                }
                             }
                             else if (obPolarTargetDirectReflexAdvanced != null)
                             {
@@ -437,6 +445,10 @@ namespace RALVITEC
                                         obPolarTargetCurrent = null;
                                     }
                                 }
+                                else
+                                {
+                                    oErfolgreich = true;
+                                }
                             }
                             else if (obPolarTargetDirectReflex != null)
                             {
@@ -451,6 +463,10 @@ namespace RALVITEC
                                     {
                                         obPolarTargetCurrent = null;
                                     }
+                                }
+                                else
+                                {
+                                    oErfolgreich = true;
                                 }
                             }
                         }
