@@ -816,7 +816,7 @@ namespace RALVITEC
                   }
                   catch
                   {
-                     bTrackingOn = false;
+                     bTrackingOn = true;
                   } // try
 
                   if (bTrackingOn)

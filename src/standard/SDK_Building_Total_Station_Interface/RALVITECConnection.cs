@@ -276,7 +276,7 @@ namespace RALVITEC {
                   if ( obPolarTargetLaserPointerAdvanced.OperationMode != LaserPointerOperationMode.Off ) {
                     obPolarTargetLaserPointerAdvanced.OperationMode = this.PolarLaserPointerAdvancedOperationMode;
                     this.PolarVideoLaserCheck();
-                    this.PolarSetTarget(obPolarTargetLaserPointerAdvanced);
+                    oErfolg = this.PolarSetTarget(obPolarTargetLaserPointerAdvanced);
                   }
                 } catch ( Exception err ) {
                   DoMessageException(err);
@@ -593,6 +593,7 @@ namespace RALVITEC {
       List<IVideoCaptureParameter> oListe = this.obPolarKameraVideo.VideoParameterList();
       IAsyncResult oHandle;
       try {
+        this.obPolarKameraVideo.obVideo.VideoUpdate -= new EventHandler<VideoStreamingUpdateEventArgs>(PolarVideoUpdate);
         this.obPolarKameraVideo.obVideo.VideoUpdate += new EventHandler<VideoStreamingUpdateEventArgs>(PolarVideoUpdate);
         oHandle = this.obPolarKameraVideo.obVideo.BeginStartVideo(oListe, null, null);
       } catch ( Exception err ) {
