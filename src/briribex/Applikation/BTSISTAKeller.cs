@@ -397,7 +397,10 @@ namespace RALVITEC
                             boSuccess = false;
                         }
                     }
-                    obPolarScanResult = null;
+                    if (boSuccess)
+                    {
+                        obPolarScanResult = null;
+                    }
                 }
             }
 
