@@ -518,6 +518,7 @@ namespace RALVITEC
                                         GNSSMittelungsart = enumMittelungsartLokal; // Statisch
 
                                         obMessung.uiMessungen = 0;
+                                        obMessung.tUTCBeginn = obMessungL1.tUTCBeginn;
                                         obMittelwertBreite.Clear();
                                         obMittelwertLaenge.Clear();
                                         obMittelwertHoehe.Clear();
@@ -578,7 +579,7 @@ namespace RALVITEC
                 {
                     TimeSpan obZeitspanne;
                     obZeitspanne = obMessung.tUTCEnde - obMessung.tUTCBeginn;
-                    obMessung.dMessintervall = obZeitspanne.TotalSeconds / obMessung.uiMessungen;
+                    obMessung.dMessintervall = obZeitspanne.TotalSeconds / (obMessung.uiMessungen - 1);
                 }
                 else
                     obMessung.dMessintervall = 1;

@@ -132,6 +132,8 @@ public partial class RALVITECConnection
           obGNSSCalibrationStepText.Add("Schritt 2" + System.Environment.NewLine + "Der Empfänger muss langsam im Uhrzeigersinn um die Stehachse rotiert werden.");
 
           //	Execute Step 2 - Magnetometer Orientation Alignment
+          Boolean mbSchritt1 = mbKalibriert;
+          mbKalibriert = false;
           try
             {
             obGNSSCalibrationResult = obMagnetometerAlignment.BeginRunCalibration(null);
@@ -148,7 +150,7 @@ public partial class RALVITECConnection
             try
               {
               obMagnetometerAlignment.EndRunCalibration(obGNSSCalibrationResult);
-              mbKalibriert = true;
+              mbKalibriert = mbSchritt1;
               }
             catch (Exception e)
               {
@@ -391,6 +393,7 @@ public partial class RALVITECConnection
           catch (Exception e)
             {
             DoMessageException(e);
+            obGNSSResult = null;
             }
           while ((obGNSSPosition != null) && (obGNSSResult != null) && (!obGNSSResult.IsCompleted))
             DoMessageLoop();
