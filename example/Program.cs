@@ -188,7 +188,7 @@ namespace Example
             {
                 if (i == types.Length)
                 {
-                    if (repeat < 0 || read.AtEnd) break;
+                    if (repeat < 0 || repeat == types.Length - 1 || read.AtEnd) break;
                     i = repeat;
                 }
                 if (types[i] == "|") continue;
