@@ -107,7 +107,7 @@ namespace RALVITEC
                     xml.NodeValue("Kameratyp", obKameraNew.sKameratyp);
                     if (oZielmarke)
                     {
-                        if ((obKameraNew.Eigenschaften & RALVITECPolarKameraEigenschaft.FadenkreuzHauptpunkt) != 0x0000000)
+                        if ((obKameraNew.Eigenschaften & RALVITECPolarKameraEigenschaft.FadenkreuzHauptpunkt) != 0)
                         {
                             double dColumn, dRow;
 

@@ -86,7 +86,7 @@ namespace RALVITEC
     {
       switch ( Message )
       {
-        case 0x02000020u : 
+        case MSG_RALVITEC_POLAR_STOPP : 
           PolarStopp( obArgs );
           break;
         default:
@@ -98,127 +98,127 @@ namespace RALVITEC
     {
       switch ( Command )
       {
-        case 0x02000001u : 
+        case MSG_RALVITEC_POLAR_SENSOR_INTERFACES_CREATE : 
           PolarSensorInterfacesCreate( obArgs, obResult );
           break;
-        case 0x02000002u : 
+        case MSG_RALVITEC_POLAR_SENSOR_INTERFACES_FREE : 
           PolarSensorInterfacesFree( obArgs, obResult );
           break;
-        case 0x02000003u : 
+        case MSG_RALVITEC_POLAR_RADIO_KONFIG_GET : 
           PolarRadioKonfigGet( obArgs, obResult );
           break;
-        case 0x02000004u : 
+        case MSG_RALVITEC_POLAR_RADIO_KONFIG_SET : 
           PolarRadioKonfigSet( obArgs, obResult );
           break;
-        case 0x02000005u : 
+        case MSG_RALVITEC_POLAR_SENSOR_INFO : 
           PolarSensorInfo( obArgs, obResult );
           break;
-        case 0x02000006u : 
+        case MSG_RALVITEC_POLAR_KAMERA_INFO : 
           PolarKameraInfo( obArgs, obResult );
           break;
-        case 0x02000007u : 
+        case MSG_RALVITEC_POLAR_SCAN_INFO : 
           PolarScanInfo( obArgs, obResult );
           break;
-        case 0x02000008u : 
+        case MSG_RALVITEC_POLAR_LASERPOINTER_INFO : 
           PolarLaserpointerInfo( obArgs, obResult );
           break;
-        case 0x02000009u : 
+        case MSG_RALVITEC_POLAR_TRACKLIGHT_INFO : 
           PolarTracklightInfo( obArgs, obResult );
           break;
-        case 0x0200000Au : 
+        case MSG_RALVITEC_POLAR_TRACKING_INFO : 
           PolarTrackingInfo( obArgs, obResult );
           break;
-        case 0x0200000Bu : 
+        case MSG_RALVITEC_POLAR_AUTOLOCK_INFO : 
           PolarAutolockInfo( obArgs, obResult );
           break;
-        case 0x02000010u : 
+        case MSG_RALVITEC_POLAR_PARAMETER_GET : 
           PolarParameterGet( obArgs, obResult );
           break;
-        case 0x02000011u : 
+        case MSG_RALVITEC_POLAR_PARAMETER_SET : 
           PolarParameterSet( obArgs, obResult );
           break;
-        case 0x02000012u : 
+        case MSG_RALVITEC_POLAR_KAMERA_PARAMETER_GET : 
           PolarKameraParameterGet( obArgs, obResult );
           break;
-        case 0x02000013u : 
+        case MSG_RALVITEC_POLAR_KAMERA_PARAMETER_SET : 
           PolarKameraParameterSet( obArgs, obResult );
           break;
-        case 0x02000021u : 
+        case MSG_RALVITEC_POLAR_HZVZ_TRACKING : 
           PolarHZVZTracking( obArgs, obResult );
           break;
-        case 0x02000022u : 
+        case MSG_RALVITEC_POLAR_REFLEKTOR : 
           PolarReflektor( obArgs, obResult );
           break;
-        case 0x02000023u : 
+        case MSG_RALVITEC_POLAR_MESSUNG : 
           PolarMessung( obArgs, obResult );
           break;
-        case 0x02000024u : 
+        case MSG_RALVITEC_POLAR_POSITION : 
           PolarPosition( obArgs, obResult );
           break;
-        case 0x02000025u : 
+        case MSG_RALVITEC_POLAR_KOMPENSATORAKTIV_GET : 
           PolarKompensatorAktivGet( obArgs, obResult );
           break;
-        case 0x02000026u : 
+        case MSG_RALVITEC_POLAR_KOMPENSATORAKTIV_SET : 
           PolarKompensatorAktivSet( obArgs, obResult );
           break;
-        case 0x02000027u : 
+        case MSG_RALVITEC_POLAR_LIBELLENWERTE : 
           PolarLibellenwerte( obArgs, obResult );
           break;
-        case 0x02000028u : 
+        case MSG_RALVITEC_POLAR_AUTOLOCK : 
           PolarAutolock( obArgs, obResult );
           break;
-        case 0x02000029u : 
+        case MSG_RALVITEC_POLAR_SUCHE : 
           PolarSuche( obArgs, obResult );
           break;
-        case 0x02000030u : 
+        case MSG_RALVITEC_POLAR_LASERPOINTER : 
           PolarLaserpointer( obArgs, obResult );
           break;
-        case 0x02000031u : 
+        case MSG_RALVITEC_POLAR_TRACKLIGHT : 
           PolarTracklight( obArgs, obResult );
           break;
-        case 0x02000032u : 
+        case MSG_RALVITEC_POLAR_TRACKING : 
           PolarTracking( obArgs, obResult );
           break;
-        case 0x02000040u : 
+        case MSG_RALVITEC_POLAR_VIDEO : 
           PolarVideo( obArgs, obResult );
           break;
-        case 0x02000041u : 
+        case MSG_RALVITEC_POLAR_VIDEO_KAMERA : 
           PolarVideoKamera( obArgs, obResult );
           break;
-        case 0x02000050u : 
+        case MSG_RALVITEC_POLAR_BILDPOSITION_XY : 
           PolarBildpositionXY( obArgs, obResult );
           break;
-        case 0x02000051u : 
+        case MSG_RALVITEC_POLAR_BILDPOSITION_LTRB : 
           PolarBildpositionLTRB( obArgs, obResult );
           break;
-        case 0x02000052u : 
+        case MSG_RALVITEC_POLAR_BILDZOOM : 
           PolarBildzoom( obArgs, obResult );
           break;
-        case 0x02000053u : 
+        case MSG_RALVITEC_POLAR_BILDZOOM_BEREICH : 
           PolarBildzoomBereich( obArgs, obResult );
           break;
-        case 0x02000060u : 
+        case MSG_RALVITEC_POLAR_BILD : 
           PolarBild( obArgs, obResult );
           break;
-        case 0x02000061u : 
+        case MSG_RALVITEC_POLAR_BILD_AUSDEHNUNG : 
           PolarBildAusdehnung( obArgs, obResult );
           break;
-        case 0x02000070u : 
+        case MSG_RALVITEC_POLAR_SCAN_ESTIMATE : 
           PolarScanEstimate( obArgs, obResult );
           break;
-        case 0x02000071u : 
+        case MSG_RALVITEC_POLAR_SCAN_START : 
           PolarScanStart( obArgs, obResult );
           break;
-        case 0x02000072u : 
+        case MSG_RALVITEC_POLAR_SCAN_SUSPEND : 
           PolarScanSuspend( obArgs, obResult );
           break;
-        case 0x02000073u : 
+        case MSG_RALVITEC_POLAR_SCAN_RESUME : 
           PolarScanResume( obArgs, obResult );
           break;
-        case 0x02000074u : 
+        case MSG_RALVITEC_POLAR_SCAN_END : 
           PolarScanEnd( obArgs, obResult );
           break;
-        case 0x02000075u : 
+        case MSG_RALVITEC_POLAR_SCAN_STATE : 
           PolarScanState( obArgs, obResult );
           break;
         default:

@@ -870,7 +870,7 @@ namespace RALVITEC
 		{
 			switch (Message)
 			{
-				case 0x04000005:
+				case MSG_RALVITEC_GNSS_STOPP:
 					GNSSStopp(obArgs);
 					break;
 			}
