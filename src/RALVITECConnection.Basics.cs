@@ -146,15 +146,15 @@ namespace RALVITEC
                     {
                         if (obSensorProperties.HasProperty(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.Name))
                         {
-                            xml.NodeValue("Instrument", ((Trimble.Ssi.Interfaces.SensorProperties.ISensorNameProperty)obSensorProperties.GetProperty<Trimble.Ssi.Interfaces.SensorProperties.ISensorNameProperty>(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.Name)).Value);
+                            xml.NodeValue("Instrument", obSensorProperties.GetProperty<Trimble.Ssi.Interfaces.SensorProperties.ISensorNameProperty>(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.Name).Value);
                         }
                         if (obSensorProperties.HasProperty(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.Model))
                         {
-                            xml.NodeValue("Modell", ((Trimble.Ssi.Interfaces.SensorProperties.ISensorModelProperty)obSensorProperties.GetProperty<Trimble.Ssi.Interfaces.SensorProperties.ISensorModelProperty>(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.Model)).Value);
+                            xml.NodeValue("Modell", obSensorProperties.GetProperty<Trimble.Ssi.Interfaces.SensorProperties.ISensorModelProperty>(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.Model).Value);
                         }
                         if (obSensorProperties.HasProperty(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.SerialNumber))
                         {
-                            xml.NodeValue("Seriennummer", ((Trimble.Ssi.Interfaces.SensorProperties.ISensorSerialNumberProperty)obSensorProperties.GetProperty<Trimble.Ssi.Interfaces.SensorProperties.ISensorSerialNumberProperty>(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.SerialNumber)).Value);
+                            xml.NodeValue("Seriennummer", obSensorProperties.GetProperty<Trimble.Ssi.Interfaces.SensorProperties.ISensorSerialNumberProperty>(Trimble.Ssi.Interfaces.SensorProperties.SensorPropertyType.SerialNumber).Value);
                         }
                     }
                     xml.NodeValue("Kamera", obKameraNew.sBezeichnung);

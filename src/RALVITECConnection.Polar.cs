@@ -387,7 +387,7 @@ namespace RALVITEC
         Trimble.Ssi.Interfaces.TotalStation.Observations.IDistanceObservation obDistance = oValue.GetObservation< Trimble.Ssi.Interfaces.TotalStation.Observations.IDistanceObservation >();
         if ( !double.IsNaN( obDistance.SlopeDistance ) )
         {
-          dSD = (double)obDistance.SlopeDistance * dPolarStreckenfaktor;
+          dSD = obDistance.SlopeDistance * dPolarStreckenfaktor;
           dPolarLetzteSD = dSD;
         }
       }

@@ -658,9 +658,9 @@ namespace RALVITEC
                {
                   try
                   {
-                     if (((IDirectReflexTarget)obPolarTargetDirectReflexAdvanced).IsLaserSupported)
+                     if (obPolarTargetDirectReflexAdvanced.IsLaserSupported)
                      {
-                        ((IDirectReflexTarget)obPolarTargetDirectReflexAdvanced).UseLaserPointer = bLaserpointerAn;
+                        obPolarTargetDirectReflexAdvanced.UseLaserPointer = bLaserpointerAn;
                         bResult = PolarSetTarget(obPolarTargetDirectReflexAdvanced);
                      } // if (obPolarTargetDirectReflexAdvanced.IsLaserSupported)
                   }

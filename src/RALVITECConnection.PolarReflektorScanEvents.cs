@@ -73,7 +73,7 @@ namespace RALVITEC
                     oTargetMultiTrack.TargetId = iID ;
                     if ( oTargetMultiTrack.ListSupportedCheckIdModes().Contains( TrimbleMultiTrackCheckIdMode.Default ) )
                       oTargetMultiTrack.CheckIdMode = TrimbleMultiTrackCheckIdMode.Default;
-                    obTarget   = oTargetMultiTrack as ITarget ;
+                    obTarget   = oTargetMultiTrack ;
                   }
                   else
                   {
@@ -112,7 +112,7 @@ namespace RALVITEC
                   if ( oTargetPrismId.ListSupportedTargetIds().Contains( iID ) )
                   {
                     oTargetPrismId.TargetId = iID ;
-                    obTarget   = oTargetPrismId as ITarget ;
+                    obTarget   = oTargetPrismId ;
                   }
                   else
                   {
@@ -148,7 +148,7 @@ namespace RALVITEC
                     if ( oTargetMultiTrack.ListSupportedTargetIds().Contains( iID ) )
                     {
                       oTargetMultiTrack.TargetId = iID ;
-                      obTarget   = oTargetMultiTrack as ITarget ;
+                      obTarget   = oTargetMultiTrack ;
                     }
                     else
                     {
@@ -173,7 +173,7 @@ namespace RALVITEC
                       oTargetSingleTrack.TargetId = iID ;
                       if ( oTargetSingleTrack.ListSupportedCheckIdModes().Contains( Trimble360CheckIdMode.Id360On360off ) )
                         oTargetSingleTrack.CheckIdMode = Trimble360CheckIdMode.Id360On360off;
-                      obTarget   = oTargetSingleTrack as ITarget ;
+                      obTarget   = oTargetSingleTrack ;
                     }
                     else
                     {

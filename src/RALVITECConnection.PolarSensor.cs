@@ -387,7 +387,7 @@ namespace RALVITEC
 
 			if (obPolarTargetCurrent != null)
 				{
-				if (obPolarTargetCurrent == (ITarget)obPolarTargetLaserPointerAdvanced)
+				if (obPolarTargetCurrent == obPolarTargetLaserPointerAdvanced)
 					{
 					try
 						{
@@ -398,7 +398,7 @@ namespace RALVITEC
 						{
 						}
 					}
-				else if (obPolarTargetCurrent == (ITarget)obPolarTargetDirectReflexAdvanced)
+				else if (obPolarTargetCurrent == obPolarTargetDirectReflexAdvanced)
 					{
 					try
 						{
@@ -409,7 +409,7 @@ namespace RALVITEC
 						{
 						}
 					}
-				else if (obPolarTargetCurrent == (ITarget)obPolarTargetDirectReflex)
+				else if (obPolarTargetCurrent == obPolarTargetDirectReflex)
 					{
 					try
 						{
@@ -435,8 +435,8 @@ namespace RALVITEC
 			Boolean BoolAktiv = false;
 			Boolean BoolEin = false;
 
-			if ((obPolarTracklight != null) && (obPolarTargetCurrent != null) && (obPolarTargetCurrent != (ITarget)obPolarTargetLaserPointerAdvanced) &&
-				(obPolarTargetCurrent != (ITarget)obPolarTargetDirectReflexAdvanced) && (obPolarTargetCurrent != (ITarget)obPolarTargetDirectReflex))
+			if ((obPolarTracklight != null) && (obPolarTargetCurrent != null) && (obPolarTargetCurrent != obPolarTargetLaserPointerAdvanced) &&
+				(obPolarTargetCurrent != obPolarTargetDirectReflexAdvanced) && (obPolarTargetCurrent != obPolarTargetDirectReflex))
 				{
 				try
 					{

@@ -102,27 +102,27 @@ namespace RALVITEC
 
             if (obCamera != null)
             {
-                if (obCamera.HasProperty((Trimble.Ssi.Interfaces.Vision.Property.ImagingPropertyType) Trimble.Ssi.Interfaces.Vision.Property.ImagingPropertyType.CameraID))
+                if (obCamera.HasProperty(Trimble.Ssi.Interfaces.Vision.Property.ImagingPropertyType.CameraID))
                 {
                     Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId obProperty = obCamera.GetProperty<Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId>(Trimble.Ssi.Interfaces.Vision.Property.ImagingPropertyType.CameraID);
                     iCameraID = obProperty.ID;
                 }
 
-                if (obCamera.HasFeature((CameraFeatureType) CameraFeatureType.Focus))
+                if (obCamera.HasFeature(CameraFeatureType.Focus))
                 {
                     Eigenschaften |= RALVITECPolarKameraEigenschaft.Fokus;
                     ICameraFeatureFocus obFeature = obCamera.GetFeature<ICameraFeatureFocus>(CameraFeatureType.Focus);
-                    obFeature.FocusMode = (Trimble.Ssi.Interfaces.Vision.Focus.FocusMode) Trimble.Ssi.Interfaces.Vision.Focus.FocusMode.Manual;
+                    obFeature.FocusMode = Trimble.Ssi.Interfaces.Vision.Focus.FocusMode.Manual;
                 }
 
-                if (obCamera.HasFeature((CameraFeatureType) CameraFeatureType.Image))
+                if (obCamera.HasFeature(CameraFeatureType.Image))
                 {
                     obImage = obCamera.GetFeature<ICameraFeatureImage>(CameraFeatureType.Image);
                     if (obImage != null)
                     {
-                        if (obImage.IsSupported((CaptureParameterType) CaptureParameterType.ImageResolution))
+                        if (obImage.IsSupported(CaptureParameterType.ImageResolution))
                         {
-                            ICaptureParameterImageResolution obParameter = obImage.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.ImageResolution) as ICaptureParameterImageResolution;
+                            ICaptureParameterImageResolution obParameter = obImage.CreateCaptureParameter(CaptureParameterType.ImageResolution) as ICaptureParameterImageResolution;
                             if (!obParameter.IsSupported(BildGroesse))
                             {
                                 if (obParameter.IsSupported(Resolution.QQVGA160x120)) BildGroesse = Resolution.QQVGA160x120; else
@@ -143,14 +143,14 @@ namespace RALVITEC
                     }
                 }
 
-                if (obCamera.HasFeature((CameraFeatureType) CameraFeatureType.Video))
+                if (obCamera.HasFeature(CameraFeatureType.Video))
                 {
                     obVideo = obCamera.GetFeature<ICameraFeatureVideo>(CameraFeatureType.Video);
                     if (obVideo != null)
                     {
-                        if (obVideo.IsSupported((CaptureParameterType) CaptureParameterType.VideoDigitalZoom))
+                        if (obVideo.IsSupported(CaptureParameterType.VideoDigitalZoom))
                         {
-                            ICaptureParameterVideoDigitalZoom obParameter = obVideo.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.VideoDigitalZoom) as ICaptureParameterVideoDigitalZoom;
+                            ICaptureParameterVideoDigitalZoom obParameter = obVideo.CreateCaptureParameter(CaptureParameterType.VideoDigitalZoom) as ICaptureParameterVideoDigitalZoom;
                             iVideoZoomMaximum = obParameter.NumberOfSteps;
                         }
                         else
@@ -169,9 +169,9 @@ namespace RALVITEC
 
             if (obVideo == null) return obListeD;
 
-            if (obVideo.IsSupported((CaptureParameterType) CaptureParameterType.VideoDigitalZoom))
+            if (obVideo.IsSupported(CaptureParameterType.VideoDigitalZoom))
             {
-                ICaptureParameterVideoDigitalZoom obParameter = obVideo.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.VideoDigitalZoom) as ICaptureParameterVideoDigitalZoom;
+                ICaptureParameterVideoDigitalZoom obParameter = obVideo.CreateCaptureParameter(CaptureParameterType.VideoDigitalZoom) as ICaptureParameterVideoDigitalZoom;
                 if (obParameter != null)
                 {
                     iVideoZoomMaximum = obParameter.NumberOfSteps;
@@ -180,9 +180,9 @@ namespace RALVITEC
                     obListeD.Add(obParameter);
                 }
             }
-            if (obVideo.IsSupported((CaptureParameterType) CaptureParameterType.ImageWhiteBalance))
+            if (obVideo.IsSupported(CaptureParameterType.ImageWhiteBalance))
             {
-                ICaptureParameterWhiteBalance obParameter = obVideo.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.ImageWhiteBalance) as ICaptureParameterWhiteBalance;
+                ICaptureParameterWhiteBalance obParameter = obVideo.CreateCaptureParameter(CaptureParameterType.ImageWhiteBalance) as ICaptureParameterWhiteBalance;
                 if (obParameter != null)
                 {
                     if (obParameter.IsSupported(Weissabgleich))
@@ -192,9 +192,9 @@ namespace RALVITEC
                     }
                 }
             }
-            if (obVideo.IsSupported((CaptureParameterType) CaptureParameterType.ImageBrightness))
+            if (obVideo.IsSupported(CaptureParameterType.ImageBrightness))
             {
-                ICaptureParameterBrightness obParameter = obVideo.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.ImageBrightness) as ICaptureParameterBrightness;
+                ICaptureParameterBrightness obParameter = obVideo.CreateCaptureParameter(CaptureParameterType.ImageBrightness) as ICaptureParameterBrightness;
                 if (obParameter != null)
                 {
                     iHelligkeit = Math.Max(obParameter.MinBrightness, Math.Min(obParameter.MaxBrightness, iHelligkeit));
@@ -202,9 +202,9 @@ namespace RALVITEC
                     obListeD.Add(obParameter);
                 }
             }
-            if (obVideo.IsSupported((CaptureParameterType) CaptureParameterType.Sharpness))
+            if (obVideo.IsSupported(CaptureParameterType.Sharpness))
             {
-                ICaptureParameterSharpness obParameter = obVideo.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.Sharpness) as ICaptureParameterSharpness;
+                ICaptureParameterSharpness obParameter = obVideo.CreateCaptureParameter(CaptureParameterType.Sharpness) as ICaptureParameterSharpness;
                 if (obParameter != null)
                 {
                     iSchaerfe = Math.Max(0, Math.Min(obParameter.MaxSharpnessValue, iSchaerfe));
@@ -222,11 +222,11 @@ namespace RALVITEC
 
             if (obImage == null) return obListeD;
 
-            if (obImage.IsSupported((CaptureParameterType) CaptureParameterType.ImageWhiteBalance))
+            if (obImage.IsSupported(CaptureParameterType.ImageWhiteBalance))
             {
                 try
                 {
-                ICaptureParameterWhiteBalance obParameter = obImage.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.ImageWhiteBalance) as ICaptureParameterWhiteBalance;
+                ICaptureParameterWhiteBalance obParameter = obImage.CreateCaptureParameter(CaptureParameterType.ImageWhiteBalance) as ICaptureParameterWhiteBalance;
                 if (obParameter != null)
                 {
                     if (obParameter.IsSupported(Weissabgleich))
@@ -238,11 +238,11 @@ namespace RALVITEC
                 }
                 catch {}
             }
-            if (obImage.IsSupported((CaptureParameterType) CaptureParameterType.ImageBrightness))
+            if (obImage.IsSupported(CaptureParameterType.ImageBrightness))
             {
                 try
                 {
-                ICaptureParameterBrightness obParameter = obImage.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.ImageBrightness) as ICaptureParameterBrightness;
+                ICaptureParameterBrightness obParameter = obImage.CreateCaptureParameter(CaptureParameterType.ImageBrightness) as ICaptureParameterBrightness;
                 if (obParameter != null)
                 {
                     iHelligkeit = Math.Max(obParameter.MinBrightness, Math.Min(obParameter.MaxBrightness, iHelligkeit));
@@ -252,11 +252,11 @@ namespace RALVITEC
                 }
                 catch {}
             }
-            if (obImage.IsSupported((CaptureParameterType) CaptureParameterType.Sharpness))
+            if (obImage.IsSupported(CaptureParameterType.Sharpness))
             {
                 try
                 {
-                ICaptureParameterSharpness obParameter = obImage.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.Sharpness) as ICaptureParameterSharpness;
+                ICaptureParameterSharpness obParameter = obImage.CreateCaptureParameter(CaptureParameterType.Sharpness) as ICaptureParameterSharpness;
                 if (obParameter != null)
                 {
                     iSchaerfe = Math.Max(0, Math.Min(obParameter.MaxSharpnessValue, iSchaerfe));
@@ -266,11 +266,11 @@ namespace RALVITEC
                 }
                 catch {}
             }
-            if (obImage.IsSupported((CaptureParameterType) CaptureParameterType.ImageResolution))
+            if (obImage.IsSupported(CaptureParameterType.ImageResolution))
             {
                 try
                 {
-                ICaptureParameterImageResolution obParameter = obImage.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.ImageResolution) as ICaptureParameterImageResolution;
+                ICaptureParameterImageResolution obParameter = obImage.CreateCaptureParameter(CaptureParameterType.ImageResolution) as ICaptureParameterImageResolution;
                 if (obParameter != null)
                 {
                     if (obParameter.IsSupported(BildGroesse))
@@ -282,11 +282,11 @@ namespace RALVITEC
                 }
                 catch {}
             }
-            if (obImage.IsSupported((CaptureParameterType) CaptureParameterType.ImageFormat))
+            if (obImage.IsSupported(CaptureParameterType.ImageFormat))
             {
                 try
                 {
-                ICaptureParameterImageFormat obParameter = obImage.CreateCaptureParameter((CaptureParameterType) CaptureParameterType.ImageFormat) as ICaptureParameterImageFormat;
+                ICaptureParameterImageFormat obParameter = obImage.CreateCaptureParameter(CaptureParameterType.ImageFormat) as ICaptureParameterImageFormat;
                 if (obParameter != null)
                 {
                     if (obParameter.IsSupported(ImageFormatType.Jpeg))
