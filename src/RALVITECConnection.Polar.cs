@@ -513,8 +513,7 @@ namespace RALVITEC
       try
       {
         IEnumerable<WorkingMode>  obModes = AdvTarget.ListSupportedWorkingModes();
-        WorkingMode               ActWorkingMode  = AdvTarget.WorkingMode;
-        WorkingMode               NewWorkingMode  = ActWorkingMode;
+        WorkingMode               NewWorkingMode  = AdvTarget.WorkingMode;
 
         if ( oAutolock && obModes.Contains( WorkingMode.AUTO_LOCK_MODE ) )
         {

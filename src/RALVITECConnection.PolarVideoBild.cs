@@ -88,13 +88,9 @@ namespace RALVITEC
 
                 if (obIntrinsic != null && obCameraRelativeToTelescope != null)
                 {
-                    Trimble.Contracts.SpatialImaging.IIntrinsicProperty obIntrinsicYDU = obIntrinsic;
-                    Trimble.Contracts.SpatialImaging.IExtrinsicCameraRelativeToTelescopeProperty obCameraRelativeToTelescopeYDU = obCameraRelativeToTelescope;
-
-
                     obSpatialImage = Trimble.Sil.SpatialImageProvider.SpatialImageFactory.CreateSpatialImage(
-                        obIntrinsicYDU,
-                        obCameraRelativeToTelescopeYDU,
+                        obIntrinsic,
+                        obCameraRelativeToTelescope,
                         obIntrinsicDistortion,
                         obIntrinsicImage,
                         obTelescopeRelativeToInstrument,
