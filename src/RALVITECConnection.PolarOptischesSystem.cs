@@ -1222,18 +1222,18 @@ namespace RALVITEC
          bool bResult = false;
          string sDateiname = "";
 
-         string sKameraName, sBasisname;
-         double dHz, dV, dHzd, dVd;
-         bool bZielstrahlAktiv;
-         string sZielstrahlName;
+         string sKameraName, sBildpfad;
+         double dOrientierung, dTeilkreisverdrehung, dHZ, dVZ;
+         bool bZielmarke;
+         string sFotomenge;
          if (obArgs.StringGet(out sKameraName) &&
-            obArgs.StringGet(out sBasisname) &&
-            obArgs.DoubleGet(out dHz) &&
-            obArgs.DoubleGet(out dV) &&
-            obArgs.DoubleGet(out dHzd) &&
-            obArgs.DoubleGet(out dVd) &&
-            obArgs.BooleanGet(out bZielstrahlAktiv) &&
-            obArgs.StringGet(out sZielstrahlName))
+            obArgs.StringGet(out sBildpfad) &&
+            obArgs.DoubleGet(out dOrientierung) &&
+            obArgs.DoubleGet(out dTeilkreisverdrehung) &&
+            obArgs.DoubleGet(out dHZ) &&
+            obArgs.DoubleGet(out dVZ) &&
+            obArgs.BooleanGet(out bZielmarke) &&
+            obArgs.StringGet(out sFotomenge))
          {
             RALVITECPolarKameraInformation obKamera = null;
             foreach (RALVITECPolarKameraInformation oKamera in obPolarKameraList)
@@ -1247,13 +1247,13 @@ namespace RALVITEC
 
             if (obKamera != null)
             {
-               ICapture iCapture;
-               if (PolarBildCapture(obKamera, out iCapture))
+               ICapture obCapture;
+               if (PolarBildCapture(obKamera, out obCapture))
                {
-                  if (PolarBildSpeichern(sBasisname, obKamera, iCapture, dHz, dV, dHzd, dVd,
-                     bZielstrahlAktiv, sZielstrahlName, out sDateiname))
+                  if (PolarBildSpeichern(sBildpfad, obKamera, obCapture, dOrientierung, dTeilkreisverdrehung, dHZ, dVZ,
+                     bZielmarke, sFotomenge, out sDateiname))
                   {
-                     PolarBildAnzeige(obKamera, iCapture);
+                     PolarBildAnzeige(obKamera, obCapture);
                      bResult = true;
                   } // if (PolarBildSpeichern(...
                } // if (PolarBildCapture(...

@@ -4,7 +4,7 @@ namespace RALVITEC
 
 
 
-    /* Polar-Distanzmesser-Funktionen der Klasse RALVITECConnection */
+    /* Polar-Video- und Bild-Funktionen der Klasse RALVITECConnection */
     partial class RALVITECConnection
     {
         #region Private Methoden
@@ -132,12 +132,12 @@ namespace RALVITEC
 
             /* Kamerabezeichnung */
             double[,] dLPara;
-            string sPoints;
+            string sKameraBezeichnung;
             double dSD;
 
             dLPara = null;
             dSD = double.NaN;
-            sPoints = this.obPolarKameraVideo.sBezeichnung;
+            sKameraBezeichnung = this.obPolarKameraVideo.sBezeichnung;
             if (e.Image.HasProperty<Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId>(Trimble.Ssi.Interfaces.Vision.Property.ImagingPropertyType.CameraID))
             {
                 Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId obPropertyCameraIds =
@@ -146,7 +146,7 @@ namespace RALVITEC
                 foreach (RALVITECPolarKameraInformation obInformation in this.obPolarKameraList)
                     if (obInformation.iCameraID == obPropertyCameraIds.ID)
                     {
-                        sPoints = obInformation.sBezeichnung;
+                        sKameraBezeichnung = obInformation.sBezeichnung;
                         break;
                     }
             }
@@ -242,7 +242,7 @@ namespace RALVITEC
                 int iLength;
 
                 obStream = obImage.Stream;
-                iLength = this.obPolarKameraVideo.sBezeichnung.Length + 1 + sPoints.Length + 1;
+                iLength = this.obPolarKameraVideo.sBezeichnung.Length + 1 + sKameraBezeichnung.Length + 1;
                 LengthAligment(ref iLength, 4);
                 iLength += (4 * 2);
                 LengthAligment(ref iLength, 8);
@@ -259,7 +259,7 @@ namespace RALVITEC
 
                 obMessageBlock = new RALVITECMessageBlockWrite(iLength);
                 obMessageBlock.StringSet(this.obPolarKameraVideo.sBezeichnung);
-                obMessageBlock.StringSet(sPoints);
+                obMessageBlock.StringSet(sKameraBezeichnung);
                 obMessageBlock.IntegerSet(this.iPolarVideoImageBeamX);
                 obMessageBlock.IntegerSet(this.iPolarVideoImageBeamY);
                 obMessageBlock.DoubleSet(this.dPolarVideoImageHZ);
@@ -328,7 +328,7 @@ namespace RALVITEC
         /* Bildanzeige durch Event */
         private bool PolarBildAnzeige(RALVITECPolarKameraInformation obKamera, Trimble.Ssi.Interfaces.Vision.Image.ICapture obCapture)
         {
-            string sPoints;
+            string sKameraBezeichnung;
             Trimble.Ssi.Interfaces.Vision.Image.IImageCapture obImage;
             RALVITECMessageBlockWrite obMessageBlock;
             System.IO.Stream obStream;
@@ -345,7 +345,7 @@ namespace RALVITEC
             obImage = obCapture as Trimble.Ssi.Interfaces.Vision.Image.IImageCapture;
 
             /* Nachricht erstellen und Bild kopieren */
-            sPoints = obKamera.sBezeichnung;
+            sKameraBezeichnung = obKamera.sBezeichnung;
             if (obImage.HasProperty<Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId>(Trimble.Ssi.Interfaces.Vision.Property.ImagingPropertyType.CameraID))
             {
                 Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId obPropertyCameraIds =
@@ -354,19 +354,19 @@ namespace RALVITEC
                 foreach (RALVITECPolarKameraInformation obInformation in this.obPolarKameraList)
                     if (obInformation.iCameraID == obPropertyCameraIds.ID)
                     {
-                        sPoints = obInformation.sBezeichnung;
+                        sKameraBezeichnung = obInformation.sBezeichnung;
                         break;
                     }
             }
 
             obStream = obImage.Stream;
 
-            iLength = sPoints.Length + 1;
+            iLength = sKameraBezeichnung.Length + 1;
             LengthAligment(ref iLength, 4);
             iLength += 4 + (int)obStream.Length;
 
             obMessageBlock = new RALVITECMessageBlockWrite(iLength);
-            obMessageBlock.StringSet(sPoints);
+            obMessageBlock.StringSet(sKameraBezeichnung);
             obMessageBlock.StreamSet(obStream);
 
             /* Nachricht zur Weitergabe anmelden */
