@@ -66,11 +66,11 @@ namespace RALVITEC
                 if (obImageCapture.HasProperty<Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId>(Trimble.Ssi.Interfaces.Vision.Property.ImagingPropertyType.CameraID))
                 {
                     Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId obProperty = obImageCapture.GetProperty<Trimble.Ssi.Interfaces.Vision.Property.ICameraImagePropertyCameraId>(Trimble.Ssi.Interfaces.Vision.Property.ImagingPropertyType.CameraID);
-                    foreach (RALVITECPolarKameraInformation iObKamera in obPolarKameraList)
+                    foreach (RALVITECPolarKameraInformation oKamera in obPolarKameraList)
                     {
-                        if (iObKamera.iCameraID == obProperty.ID)
+                        if (oKamera.iCameraID == obProperty.ID)
                         {
-                            obKameraNew = iObKamera;
+                            obKameraNew = oKamera;
                             break;
                         }
                     }
@@ -260,13 +260,13 @@ namespace RALVITEC
 
             bool oErfolgreich = false;
 
-            bool oErkennung;
+            bool oAn;
 
-            obArgs.BooleanGet(out oErkennung);
+            obArgs.BooleanGet(out oAn);
 
             IAsyncResult obWork;
 
-            if (oErkennung)
+            if (oAn)
             {
                 try
                 {
@@ -350,7 +350,7 @@ namespace RALVITEC
                 {
                     if (obArgs.StringGet(out sName))
                     {
-                        RALVITECPolarReflektortyp iObTyp = (RALVITECPolarReflektortyp)iTyp;
+                        RALVITECPolarReflektortyp Reflektortyp = (RALVITECPolarReflektortyp)iTyp;
                         if (oErkennung)
                         {
                             Trimble.Ssi.Interfaces.TotalStation.Targets.ITarget obTarget = null;
@@ -359,7 +359,7 @@ namespace RALVITEC
                             {
                                 if (!obPolarTargetDictionary.TryGetValue(sName, out obTarget))
                                 {
-                                    obTarget = PolarReflektorErzeugen(iObTyp, sName);
+                                    obTarget = PolarReflektorErzeugen(Reflektortyp, sName);
 
                                     if (obTarget != null)
                                     {

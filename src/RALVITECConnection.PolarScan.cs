@@ -117,11 +117,11 @@ namespace RALVITEC
                     Double dVertikaleAufloesung;
                     if (boSuccess && obArgs.DoubleGet(out dHorizontaleAufloesung) && obArgs.DoubleGet(out dVertikaleAufloesung))
                     {
-                        IResolutionAngular iAuflösung = obScanParameter.CreateScanResolution(ResolutionType.Angular) as IResolutionAngular;
-                        dHorizontaleAufloesung = Math.Max(Math.Min(dHorizontaleAufloesung, iAuflösung.ResolutionMax.HorizontalAngle), iAuflösung.ResolutionMin.HorizontalAngle);
-                        dVertikaleAufloesung = Math.Max(Math.Min(dVertikaleAufloesung, iAuflösung.ResolutionMax.VerticalAngle), iAuflösung.ResolutionMin.VerticalAngle);
-                        iAuflösung.IntervalInRadian = new SphericalAngles(dHorizontaleAufloesung, dVertikaleAufloesung);
-                        obScanParameter.Resolution = iAuflösung;
+                        IResolutionAngular obAufloesung = obScanParameter.CreateScanResolution(ResolutionType.Angular) as IResolutionAngular;
+                        dHorizontaleAufloesung = Math.Max(Math.Min(dHorizontaleAufloesung, obAufloesung.ResolutionMax.HorizontalAngle), obAufloesung.ResolutionMin.HorizontalAngle);
+                        dVertikaleAufloesung = Math.Max(Math.Min(dVertikaleAufloesung, obAufloesung.ResolutionMax.VerticalAngle), obAufloesung.ResolutionMin.VerticalAngle);
+                        obAufloesung.IntervalInRadian = new SphericalAngles(dHorizontaleAufloesung, dVertikaleAufloesung);
+                        obScanParameter.Resolution = obAufloesung;
                     }
                     else
                     {
@@ -269,28 +269,28 @@ namespace RALVITEC
             boSuccess = PolarScanParameter(obArgs, out obScanParameter);
             if (boSuccess)
             {
-                IAsyncResult iResult;
+                IAsyncResult obAsyncResult;
                 try
                 {
-                    iResult = obScanParameter.BeginEstimateScan(null, null);
+                    obAsyncResult = obScanParameter.BeginEstimateScan(null, null);
                 }
                 catch (Exception exception)
                 {
                     DoMessageException(exception);
-                    iResult = null;
+                    obAsyncResult = null;
                     boSuccess = false;
                 }
 
-                while (obScanParameter != null && iResult != null && (!iResult.IsCompleted))
+                while (obScanParameter != null && obAsyncResult != null && (!obAsyncResult.IsCompleted))
                 {
                     DoMessageLoop();
                 }
 
-                if (obScanParameter != null && iResult != null)
+                if (obScanParameter != null && obAsyncResult != null)
                 {
                     try
                     {
-                        IScanEstimate obScanEstimate = obScanParameter.EndEstimateScan(iResult);
+                        IScanEstimate obScanEstimate = obScanParameter.EndEstimateScan(obAsyncResult);
                         if (obScanEstimate != null)
                         {
                             iPointNumber = obScanEstimate.PointsNumberPredicted;
@@ -367,28 +367,28 @@ namespace RALVITEC
             {
                 if (!obPolarScanResult.IsCompleted)
                 {
-                    IAsyncResult iResult;
+                    IAsyncResult obAsyncResult;
                     try
                     {
-                        iResult = obPolarScanner.BeginSuspendScan(null, null);
+                        obAsyncResult = obPolarScanner.BeginSuspendScan(null, null);
                     }
                     catch (Exception exception)
                     {
                         DoMessageException(exception);
-                        iResult = null;
+                        obAsyncResult = null;
                         boSuccess = false;
                     }
 
-                    while (obPolarScanner != null && iResult != null && (!iResult.IsCompleted))
+                    while (obPolarScanner != null && obAsyncResult != null && (!obAsyncResult.IsCompleted))
                     {
                         DoMessageLoop();
                     }
 
-                    if (obPolarScanner != null && iResult != null)
+                    if (obPolarScanner != null && obAsyncResult != null)
                     {
                         try
                         {
-                            obPolarScanner.EndSuspendScan(iResult);
+                            obPolarScanner.EndSuspendScan(obAsyncResult);
                             oPolarInstrumentInBewegung = false;
                         }
                         catch (Exception exception)
@@ -446,28 +446,28 @@ namespace RALVITEC
             {
                 if (!obPolarScanResult.IsCompleted)
                 {
-                    IAsyncResult iResult;
+                    IAsyncResult obAsyncResult;
                     try
                     {
-                        iResult = obPolarScanner.BeginStopScan(null, null);
+                        obAsyncResult = obPolarScanner.BeginStopScan(null, null);
                     }
                     catch (Exception exception)
                     {
                         DoMessageException(exception);
-                        iResult = null;
+                        obAsyncResult = null;
                         boSuccess = false;
                     }
 
-                    while (obPolarScanner != null && iResult != null && (!iResult.IsCompleted))
+                    while (obPolarScanner != null && obAsyncResult != null && (!obAsyncResult.IsCompleted))
                     {
                         DoMessageLoop();
                     }
 
-                    if (obPolarScanner != null && iResult != null)
+                    if (obPolarScanner != null && obAsyncResult != null)
                     {
                         try
                         {
-                            obPolarScanner.EndStopScan(iResult);
+                            obPolarScanner.EndStopScan(obAsyncResult);
                         }
                         catch (Exception exception)
                         {

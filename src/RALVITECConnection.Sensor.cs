@@ -150,7 +150,7 @@ namespace RALVITEC
 			if (obSensor == null) return;
 
 			ClearSensorData();
-			bool oTrue = false;
+			bool oOK = false;
 			uint uiVerbindungsart;
 			if (obArgs.UnsignedIntegerGet(out uiVerbindungsart))
 			{
@@ -354,7 +354,7 @@ namespace RALVITEC
 						try
 						{
 							obSensor.EndConnect(obSensorConnectResult);
-							oTrue = true;
+							oOK = true;
 						}
 						catch (Exception obException)
 						{
@@ -364,7 +364,7 @@ namespace RALVITEC
 
 					obSensorConnectResult = null;
 
-					if (oTrue)
+					if (oOK)
 					{
 						if (obSensor.IsSupported<ISsiSensorProperties>())
 						{
@@ -400,7 +400,7 @@ namespace RALVITEC
 			}
 
 			obResult.Length(1);
-			obResult.BooleanSet(oTrue);
+			obResult.BooleanSet(oOK);
 		}
 
 		private void SensorConnectCancel()
@@ -430,7 +430,7 @@ namespace RALVITEC
 
 			IAsyncResult obDisconnectResult;
 			DisconnectMode obMode;
-			bool oTrue = false;
+			bool oOK = false;
 			
 			bool oForce;
 			if ((obArgs.BooleanGet(out oForce))&&(oForce))
@@ -472,7 +472,7 @@ namespace RALVITEC
 				try
 				{
 					obSensor.EndDisconnect(obDisconnectResult);
-					oTrue = true;
+					oOK = true;
 				}
 				catch (Exception obException)
 				{
@@ -483,7 +483,7 @@ namespace RALVITEC
 
 
 			obResult.Length(1);
-			obResult.BooleanSet(oTrue);
+			obResult.BooleanSet(oOK);
 		}
 
 		/// <summary>
@@ -776,7 +776,7 @@ namespace RALVITEC
 		private void LogFile(RALVITECMessageBlockRead obArgs, RALVITECMessageBlockWrite obResult)
 		{
 			bool oLogAkiv;
-			bool oForce = false;
+			bool oOK = false;
 			if (obArgs.BooleanGet(out oLogAkiv))
 			{
 				if (oLogAkiv)
@@ -797,13 +797,13 @@ namespace RALVITEC
 								if (Directory.Exists(sLogPath))
 								{
 									DriverManagerBase.DriverLogFilePath = sLogPath;
-									oForce = true;
+									oOK = true;
 									Process.Start("explorer.exe", sLogPath);
 								}							
 							}
 							else
 							{
-								oForce = true;
+								oOK = true;
 							}
 						}
 					}
@@ -817,7 +817,7 @@ namespace RALVITEC
 					try
 					{
 						DriverManagerBase.DriverLogFilePath = "";
-						oForce = true;
+						oOK = true;
 					}
 					catch
 					{
@@ -826,7 +826,7 @@ namespace RALVITEC
 			}
 
 			obResult.Length(1);
-			obResult.BooleanSet(oForce);
+			obResult.BooleanSet(oOK);
 		}
 
 		public void ClearGNSS()
