@@ -124,7 +124,7 @@ namespace RALVITEC
             if (obEventArgs == null)
                 return;
 
-            int l = 0;
+            int iAnzahl = 0;
             foreach (ISatellite obSatellit in obEventArgs.SatelliteContainer.Satellites)
             {
                 switch (obSatellit.SatelliteType)
@@ -133,12 +133,12 @@ namespace RALVITEC
                     case SatelliteType.Glonass:
                     case SatelliteType.Beidou:
                     case SatelliteType.Galileo:
-                        l++;
+                        iAnzahl++;
                         break;
                 }
             }
 
-            RALVITECMessageBlockWrite MessageResult = new RALVITECMessageBlockWrite(l * 18 + (l - 1) * 2);
+            RALVITECMessageBlockWrite MessageResult = new RALVITECMessageBlockWrite(iAnzahl * 18 + (iAnzahl - 1) * 2);
 
             foreach (ISatellite obSatellit in obEventArgs.SatelliteContainer.Satellites)
             {

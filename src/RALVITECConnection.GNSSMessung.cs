@@ -560,14 +560,14 @@ public partial class RALVITECConnection
               // Base (intern, NTRIP); Base (NTRIP)
 
               UInt32 uiDatenformat, uiServerPort;
-              String msServerName, msMountPoint, msVerbindungsString, msPasswort;
+              String msServerName, msMountPoint, msBenutzer, msPasswort;
 
               if (
                   (obArgs.UnsignedIntegerGet(out uiDatenformat)) &&
                   (obArgs.StringGet(out msServerName)) &&
                   (obArgs.UnsignedIntegerGet(out uiServerPort)) &&
                   (obArgs.StringGet(out msMountPoint)) &&
-                  (obArgs.StringGet(out msVerbindungsString)) &&
+                  (obArgs.StringGet(out msBenutzer)) &&
                   (obArgs.StringGet(out msPasswort))
                  )
                 {
@@ -579,7 +579,7 @@ public partial class RALVITECConnection
                 obDataSource.ServerAddress = msServerName;
                 obDataSource.ServerPort = (Int32)uiServerPort;
                 obDataSource.MountPoint = msMountPoint;
-                obDataSource.User = msVerbindungsString;
+                obDataSource.User = msBenutzer;
                 obDataSource.Password = msPasswort;
                 obCorrentionDataSource = obDataSource;
                 }

@@ -817,16 +817,16 @@ namespace RALVITEC
             Clear();
 
             //evtl. Driver laden :
-            string sDrive;
-            if (obArgs.StringGet(out sDrive))
+            string sDriverDatei;
+            if (obArgs.StringGet(out sDriverDatei))
             {
-                if (!string.IsNullOrEmpty(sDrive))
+                if (!string.IsNullOrEmpty(sDriverDatei))
                 {
                     string sDriverVerzeichnis = System.IO.Path.Combine(sProgrammVerzeichnis, "Drivers");
-                    sDrive = System.IO.Path.Combine(sDriverVerzeichnis, sDrive);
-                    if (PfadInVerzeichnis(sDriverVerzeichnis, sDrive))
+                    sDriverDatei = System.IO.Path.Combine(sDriverVerzeichnis, sDriverDatei);
+                    if (PfadInVerzeichnis(sDriverVerzeichnis, sDriverDatei))
                     {
-                        obTreiber = DriverGet(sDrive);
+                        obTreiber = DriverGet(sDriverDatei);
                     }
                 }
             }

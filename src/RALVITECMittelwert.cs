@@ -30,12 +30,12 @@ namespace RALVITEC
                 double.IsNaN(dAbweichung) || 
                 Math.Abs(dAbweichung * dAbweichung) < 1e-10) return false;
 
-            double dibar = dGewichtskonstante / (dAbweichung * dAbweichung);
+            double dGewicht = dGewichtskonstante / (dAbweichung * dAbweichung);
             
             uiCount++;
-            dSummeGewichtWert += dibar * dWert;
-            dSummeGewichtVarianz += dibar * dibar * dAbweichung * dAbweichung;
-            dSummeGewicht += dibar;
+            dSummeGewichtWert += dGewicht * dWert;
+            dSummeGewichtVarianz += dGewicht * dGewicht * dAbweichung * dAbweichung;
+            dSummeGewicht += dGewicht;
             return true;
         }
 
