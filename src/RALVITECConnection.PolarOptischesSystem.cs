@@ -212,7 +212,7 @@ namespace RALVITEC
                   {
                      obTurnToParameterAngle.Angles = new SphericalAngles(dHz, dV);
                      oAngle = obTurnToParameterAngle;
-                  } // if (((hdV => ...
+                  } // if (((dV >= ...
                }
                catch (Exception oEx)
                {
