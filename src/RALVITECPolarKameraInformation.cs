@@ -93,7 +93,7 @@ namespace RALVITEC
             iCameraID = -1;
             iVideoZoom = 1;
             iVideoZoomMaximum = 1;
-            Weissabgleich = (WhiteBalanceType) 0;
+            Weissabgleich = WhiteBalanceType.Automatic;
             iHelligkeit = 0;
             iSchaerfe = 10;
             dFokusdistanz = double.NaN;
